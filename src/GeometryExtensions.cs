@@ -7,7 +7,7 @@ namespace i2.NuGraph.Layout
 {
 	public static class GeometryExtensions
 	{
-		public static Point Add(Point point,Vector vector)
+		public static Point Add(this Point point,Vector vector)
 		{
 			return new Point(point.X+vector.X,point.Y+vector.Y);
 		}
@@ -60,6 +60,24 @@ namespace i2.NuGraph.Layout
 			}
 
 			return true;
+		}
+
+		/// <summary>
+		/// The smallest rectangle holding both; an empty side counts as absent, as in WPF (Mono's
+		/// Rect.Union gives NaN sizes for it).
+		/// </summary>
+		public static Rect Union(Rect rect1,Rect rect2)
+		{
+			if(rect1.IsEmpty)
+			{
+				return rect2;
+			}
+			if(rect2.IsEmpty)
+			{
+				return rect1;
+			}
+			rect1.Union(rect2);
+			return rect1;
 		}
 
 		public static Point GetLocation(this Rect rect)

@@ -4,7 +4,6 @@ using System.Linq;
 using i2.NuGraph.Concepts;
 using System.Windows;
 using i2.NuGraph.Representations;
-using i2.NuGraph.Attributes;
 
 namespace i2.NuGraph.Layout {
 	/// <summary>
@@ -342,10 +341,10 @@ namespace i2.NuGraph.Layout {
 			// With no vertices and no edges the result stays Rect.Empty.
 			Rect result = Rect.Empty;
 			foreach ( TVertex v in vertices ) {
-				result.Union(BoundingBox(v));
+				result = GeometryExtensions.Union(result,BoundingBox(v));
 			}
 			foreach ( TEdge e in edges ) {
-				result.Union(BoundingBox(e));
+				result = GeometryExtensions.Union(result,BoundingBox(e));
 			}
 			return result;
 		}
