@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using i2.NuGraph.Layout;
+using i2.NuGraph.Layout.Algorithms.Miscellaneous;
 using i2.NuGraph.Representations;
 
 namespace i2.NuGraph.Layout.Example {
@@ -15,6 +16,7 @@ namespace i2.NuGraph.Layout.Example {
 	/// </summary>
 	public static class Program {
 		private static readonly Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> Algorithms = new Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> {
+			{ "dummy",(g,l) => new DummyLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 		};
 
 		public static int Main(string[] args) {

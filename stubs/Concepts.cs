@@ -58,3 +58,29 @@ namespace i2.NuGraph.Concepts {
 		TVertex Opposite(TEdge e,TVertex v);
 	}
 }
+
+namespace i2.NuGraph.Concepts {
+	/// <summary>
+	/// Operations on edges that IEdge itself does not declare.
+	/// </summary>
+	public static class EdgeExtensions {
+		/// <summary>The end of e that is not v: Vertex2 when v is Vertex1, else Vertex1.</summary>
+		public static TVertex GetOtherVertex<TVertex>(this IEdge<TVertex> e,TVertex v) {
+			return EqualityComparer<TVertex>.Default.Equals(e.Vertex1,v) ? e.Vertex2 : e.Vertex1;
+		}
+	}
+}
+
+namespace i2.NuGraph {
+	using i2.NuGraph.Concepts;
+
+	/// <summary>
+	/// Static helpers on graph elements.
+	/// </summary>
+	public static class GraphUtilities {
+		/// <summary>The end of e as seen from v.</summary>
+		public static TVertex Opposite<TVertex,TEdge>(TEdge e,TVertex v) where TEdge : IEdge<TVertex> {
+			return e.GetOtherVertex(v);
+		}
+	}
+}

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Interop;
 
-using i2.NuGraph.Core;
 using i2.NuGraph.Layout.Algorithms;
 
 namespace i2.NuGraph.Layout.Compatibility

@@ -5,7 +5,6 @@ using System.Windows;
 #pragma warning disable 1591
 
 using i2.NuGraph.Concepts;
-using i2.NuGraph.Concrete;
 
 namespace i2.NuGraph.Layout.Algorithms.Component
 {
