@@ -18,7 +18,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         where TEdge : IEdge<TVertex>
     {
         /// <summary>
-        /// Starting radius increment for each run; AutoScale can replace it through SetScale.
+        /// Starting radius increment; AutoScale can replace it through SetScale.
         /// </summary>
         public static   int DEFAULT_RADIUS = 80;
         /// <summary>
@@ -28,7 +28,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         static int MARGIN = 30;
 
         private int                                                                                                     mMaxDepth;
-        private double                                                                                                  mRadiusIncrement;
+        private double                                                                                                  mRadiusIncrement = DEFAULT_RADIUS;
         private double                                                                                                  mTheta1;
         private double                                                                                                  mTheta2;
         private bool                                                                                                    mSetTheta;
@@ -50,21 +50,19 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         public Rect                                                                                                      Bounds                                      {  get { return mBounds; } set { mBounds = value; }  }
 
         /// <summary>
-        /// The result of InitializeLayout is not checked here, so PerformLayout runs in every case.
+        /// A graph without vertices or edges is left as it is.
         /// </summary>
-        protected override void                                                                                         InternalCompute             ()              {  InitializeLayout();  PerformLayout( );  }
+        protected override void                                                                                         InternalCompute             ()              {  if (InitializeLayout())  PerformLayout( );  }
         /// <summary>
-        /// Resets the radius increment and the remembered root on every run. The default sweep is a
-        /// full circle starting at angle 0.
+        /// Resets the remembered root on every run. Unless SetAngularBounds was called, the sweep is
+        /// a full circle starting at angle 0.
         /// </summary>
         bool                                                                                                            InitializeLayout        ()  {
         	Layout.ClearAllEdgePaths();
-            mRadiusIncrement = DEFAULT_RADIUS;
             mPreviousRoot    = default(TVertex);
         
         //  perform initializations at the beginning of the algorithm
-            mTheta1 = 0;
-            mTheta2 = mTheta1 + 2 * Math.PI;
+            if (! mSetTheta)  {  mTheta1 = 0;  mTheta2 = mTheta1 + 2 * Math.PI;  }
 
         //  are there any vertices in the graph?
             if (VisitedGraph.VertexCount == 0 || VisitedGraph.EdgeCount == 0 )  return false;
@@ -254,7 +252,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
 
             foreach( TVertex v in  SortedChildren( n ) )  {
                 p   = mVertexParams[v];
-                sj  = p.width / parentWidth;
+                sj  = parentWidth > 0 ? p.width / parentWidth : 1.0 / mTree.ChildCount(n);
                 // Recursion runs before v is placed, so SortedChildren(v) reads v's position from
                 // the previous layout. Leaves skip the recursion.
                 if (mTree.ChildCount(v) > 0)   PerformLayout(v, r + mRadiusIncrement, theta1 + ws * deltaTheta, theta1 + (ws + sj) * deltaTheta);
