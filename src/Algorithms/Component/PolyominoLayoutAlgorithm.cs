@@ -146,8 +146,8 @@ namespace i2.NuGraph.Layout.Algorithms.Component
 					List<Point> points = mLayout.GetPathPoints(edge);
 					for (int i = 1; i < points.Count; i++)
 					{
-						CellPoint p = GetCellPoint(points[i - 1], (float)gridSize);
-						CellPoint q = GetCellPoint(points[i], (float)gridSize);
+						CellPoint p = GetCellPoint(points[i - 1].X + deltaX, points[i - 1].Y + deltaY, gridSize);
+						CellPoint q = GetCellPoint(points[i].X + deltaX, points[i].Y + deltaY, gridSize);
 						FillLine(p, q, pointSet);
 					}
 				}
