@@ -16,6 +16,11 @@ namespace i2.NuGraph.Algorithms.Utilities.NetworkSimplex {
 		private int mNodeCount;
 		private int[] mTail, mHead, mWeight, mDelta, mRank;
 		private int mMaxRank;
+		// The tree grown over a component, its shift, and the arcs that leave it upwards and
+		// downwards, by slack.
+		private bool[] mInTree;
+		private long mOffset;
+		private readonly SortedSet<(long,int)> mOutgoing = new SortedSet<(long,int)>(), mIncoming = new SortedSet<(long,int)>();
 
 		/// <summary>Make room for nodes 1..nodeCount and arcs 1..arcCount.</summary>
 		public void Initialise(int nodeCount,int arcCount) {
@@ -88,38 +93,37 @@ namespace i2.NuGraph.Algorithms.Utilities.NetworkSimplex {
 		}
 
 		// The solver's tree may join parts of a component only through its root. Grow a tree of
-		// tight arcs over each component instead: while it does not span the component, shift it
-		// by the least slack of an arc leaving it. At an optimum every such shift keeps the cost,
-		// since the tree could move either way. Then each component starts at rank 0.
+		// tight arcs over each component instead, node by node: when no arc leaving the tree is
+		// tight, shift the tree by the least slack of those arcs. At an optimum such a shift keeps
+		// the cost, since the tree could move either way. Then each component starts at rank 0.
 		private void TightenComponents(List<int>[] adjacent) {
-			var inTree = new bool[mNodeCount + 1];
+			mInTree = new bool[mNodeCount + 1];
 			var component = new List<int>();
 			mMaxRank = 0;
 			for ( int start = 1; start <= mNodeCount; start++ ) {
-				if ( inTree[start] )
+				if ( mInTree[start] )
 					continue;
 				component.Clear();
-				Grow(start,adjacent,inTree,component);
-				while ( true ) {
-					int best = 0;
-					long bestSlack = long.MaxValue;
-					foreach ( int v in component ) {
-						foreach ( int a in adjacent[v] ) {
-							if ( inTree[mTail[a]] != inTree[mHead[a]] && Slack(a) < bestSlack ) {
-								bestSlack = Slack(a);
-								best = a;
-							}
-						}
-					}
-					if ( best == 0 )
+				mOutgoing.Clear();
+				mIncoming.Clear();
+				mOffset = 0;
+				int next = start;
+				while ( next > 0 ) {
+					Join(next,adjacent,component);
+					while ( mOutgoing.Count > 0 && mInTree[mHead[mOutgoing.Min.Item2]] )
+						mOutgoing.Remove(mOutgoing.Min);
+					while ( mIncoming.Count > 0 && mInTree[mTail[mIncoming.Min.Item2]] )
+						mIncoming.Remove(mIncoming.Min);
+					long up = mOutgoing.Count > 0 ? mOutgoing.Min.Item1 - mOffset : long.MaxValue;
+					long down = mIncoming.Count > 0 ? mIncoming.Min.Item1 + mOffset : long.MaxValue;
+					if ( up == long.MaxValue && down == long.MaxValue )
 						break;
-					int shift = inTree[mTail[best]] ? (int)bestSlack : -(int)bestSlack;
-					foreach ( int v in component )
-						mRank[v] += shift;
-					Grow(inTree[mTail[best]] ? mHead[best] : mTail[best],adjacent,inTree,component);
+					next = up <= down ? mHead[mOutgoing.Min.Item2] : mTail[mIncoming.Min.Item2];
+					mOffset += up <= down ? up : -down;
 				}
 				int min = int.MaxValue, max = int.MinValue;
 				foreach ( int v in component ) {
+					mRank[v] += (int)mOffset;
 					min = System.Math.Min(min,mRank[v]);
 					max = System.Math.Max(max,mRank[v]);
 				}
@@ -129,27 +133,18 @@ namespace i2.NuGraph.Algorithms.Utilities.NetworkSimplex {
 			}
 		}
 
-		// Adds to the tree every node joined to start by tight arcs outside it.
-		private void Grow(int start,List<int>[] adjacent,bool[] inTree,List<int> component) {
-			var stack = new Stack<int>();
-			inTree[start] = true;
-			component.Add(start);
-			stack.Push(start);
-			while ( stack.Count > 0 ) {
-				int v = stack.Pop();
-				foreach ( int a in adjacent[v] ) {
-					int w = mTail[a] == v ? mHead[a] : mTail[a];
-					if ( !inTree[w] && Slack(a) == 0 ) {
-						inTree[w] = true;
-						component.Add(w);
-						stack.Push(w);
-					}
-				}
+		// Adds v to the tree, keeping its rank less the tree's shift, and queues its arcs that
+		// leave the tree by their slack at no shift.
+		private void Join(int v,List<int>[] adjacent,List<int> component) {
+			mInTree[v] = true;
+			component.Add(v);
+			mRank[v] -= (int)mOffset;
+			foreach ( int a in adjacent[v] ) {
+				if ( mTail[a] == v && !mInTree[mHead[a]] )
+					mOutgoing.Add(((long)mRank[mHead[a]] - mRank[v] - mDelta[a],a));
+				else if ( mHead[a] == v && !mInTree[mTail[a]] )
+					mIncoming.Add(((long)mRank[v] - mRank[mTail[a]] - mDelta[a],a));
 			}
-		}
-
-		private long Slack(int a) {
-			return (long)mRank[mHead[a]] - mRank[mTail[a]] - mDelta[a];
 		}
 
 		private class Arc : IEdge<int> {
