@@ -1,4 +1,5 @@
 // Replacement for the missing graph library, written from its callers: the network simplex rank assignment.
+using System;
 using System.Collections.Generic;
 using i2.NuGraph.Algorithms.MinimumCostFlow;
 using i2.NuGraph.Concepts;
@@ -124,12 +125,12 @@ namespace i2.NuGraph.Algorithms.Utilities.NetworkSimplex {
 				int min = int.MaxValue, max = int.MinValue;
 				foreach ( int v in component ) {
 					mRank[v] += (int)mOffset;
-					min = System.Math.Min(min,mRank[v]);
-					max = System.Math.Max(max,mRank[v]);
+					min = Math.Min(min,mRank[v]);
+					max = Math.Max(max,mRank[v]);
 				}
 				foreach ( int v in component )
 					mRank[v] -= min;
-				mMaxRank = System.Math.Max(mMaxRank,max - min);
+				mMaxRank = Math.Max(mMaxRank,max - min);
 			}
 		}
 
