@@ -236,8 +236,8 @@ namespace i2.NuGraph.Layout.Compatibility
 
                 GmpEdge objOldEdge = objOppPredEdge;
                 // The remaining edges around the node are visited in CyclicPred order, starting
-                // after the edge back to the parent and stopping on reaching the predecessor edge
-                // itself. Each new edge is placed relative to the one just handled, according to
+                // after the edge back to the parent and stopping when the walk is back at that
+                // edge. Each new edge is placed relative to the one just handled, according to
                 // the corner label between them.
                 GmpEdge objNewEdge = objNode.AdjEdges.CyclicPred(objOppPredEdge);
                 do
@@ -293,7 +293,7 @@ namespace i2.NuGraph.Layout.Compatibility
                     objOldEdge = objNewEdge;
                     objNewEdge = objNode.AdjEdges.CyclicPred(objNewEdge);
                 
-                } while (!object.ReferenceEquals(objNewEdge, objPredEdge));
+                } while (!object.ReferenceEquals(objNewEdge, objOppPredEdge));
             }
         }
 
