@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using i2.NuGraph.Layout;
+using i2.NuGraph.Layout.Algorithms.ForceDirected;
 using i2.NuGraph.Layout.Algorithms.Miscellaneous;
 using i2.NuGraph.Representations;
 
@@ -17,6 +18,10 @@ namespace i2.NuGraph.Layout.Example {
 	public static class Program {
 		private static readonly Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> Algorithms = new Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> {
 			{ "dummy",(g,l) => new DummyLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "forcedirected",(g,l) => new ForceDirectedLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "peacock",(g,l) => new PeacockLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "tunkelang",(g,l) => new TunkelangLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "axial",(g,l) => new AxialAlignmentLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 		};
 
 		public static int Main(string[] args) {

@@ -2652,7 +2652,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 // With w equal to h, each ratio is about 0.7071 and each log term is about 1.7627.
                 // The sum is then divided by 2*pi, giving a radius of about 0.561 times the side:
                 // 56.1 for a 100 by 100 node.
-                double angle = Math.Sqrt(w*w + h*h);
+                double angle = Math.Sqrt(w*w + h*h) + 1e-9;
                 double h_r = h/angle;
                 double w_r = w/angle;
 

@@ -350,7 +350,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 
             // Sides within 1% of the larger one are treated as a square. For example, w 100 and h
             // 99.5 differ by 0.5 < 1 and give r ≈ 56.11.
-            if (Math.Abs(w - h) < 0.01 * Math.Max(w, h))
+            if (Math.Abs(w - h) <= 0.01 * Math.Max(w, h))
             {
                 r = 0.56109985 * Math.Max(w, h);
             }

@@ -231,7 +231,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces {
 				// members would keep Empty, whose width is negative infinity.
 				Rect bounds = Rect.Empty;
 				foreach ( ForceItem item in mMembers ) {
-					bounds.Union(GetBoundingBox(item));
+					bounds = GeometryExtensions.Union(bounds,GetBoundingBox(item));
 				}
 				Size[0] = bounds.Width;
 				Size[1] = bounds.Height;
