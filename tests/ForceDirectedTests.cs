@@ -64,6 +64,14 @@ namespace i2.NuGraph.Layout.Tests {
 		}
 
 		[Fact]
+		public void TunkelangSpreadsEachGraph() {
+			foreach ( var c in Cases() ) {
+				new TunkelangLayoutAlgorithm<Graph,string,Edge<string>>(c.Item1,c.Item2).Compute();
+				AssertSpread(c.Item1,c.Item2);
+			}
+		}
+
+		[Fact]
 		public void ClusteredKeepsEachGroupTogether() {
 			foreach ( var c in Cases() ) {
 				Graph g = c.Item1;
@@ -157,23 +165,26 @@ namespace i2.NuGraph.Layout.Tests {
 		[Fact]
 		public void FixedVerticesStayFixed() {
 			Graph g = TestGraphs.Make("a b","b c","c a","d e","e f","f d","c d");
-			// With one pin ForceDirected aligns about it; with two it skips the alignment.
+			// With one pin the layouts align about it; with two they skip the alignment.
 			foreach ( string[] pins in new[] { new[] { "a" },new[] { "a","e" } } ) {
-				Layout fd = TestGraphs.Sized(g,40,20), peacock = TestGraphs.Sized(g,40,20);
-				fd.SetCenter("a",100,100);
-				fd.SetCenter("e",-100,50);
-				peacock.SetCenter("a",100,100);
-				peacock.SetCenter("e",-100,50);
+				Layout fd = TestGraphs.Sized(g,40,20), peacock = TestGraphs.Sized(g,40,20), tunkelang = TestGraphs.Sized(g,40,20);
+				foreach ( Layout layout in new[] { fd,peacock,tunkelang } ) {
+					layout.SetCenter("a",100,100);
+					layout.SetCenter("e",-100,50);
+				}
 				var forceDirected = new ForceDirectedLayoutAlgorithm<Graph,string,Edge<string>>(g,fd);
 				forceDirected.AxialAlignment = true;
 				var peacockAlg = new PeacockLayoutAlgorithm<Graph,string,Edge<string>>(g,peacock);
+				var tunkelangAlg = new TunkelangLayoutAlgorithm<Graph,string,Edge<string>>(g,tunkelang);
 				foreach ( string v in pins ) {
 					forceDirected.SetFixedVertex(v,true);
 					peacockAlg.SetFixedVertex(v,true);
+					tunkelangAlg.SetFixedVertex(v,true);
 				}
 				forceDirected.Compute();
 				peacockAlg.Compute();
-				foreach ( Layout layout in new[] { fd,peacock } ) {
+				tunkelangAlg.Compute();
+				foreach ( Layout layout in new[] { fd,peacock,tunkelang } ) {
 					Assert.Equal(new Point(100,100),layout.GetCentre("a"));
 					if ( pins.Length == 2 )
 						Assert.Equal(new Point(-100,50),layout.GetCentre("e"));

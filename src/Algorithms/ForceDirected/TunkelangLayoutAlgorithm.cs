@@ -540,8 +540,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 					VertexGeometry geometry = layout.Geometry(v);
 
 					double[] center = new double[this.mDimensions];
-					center[0] = geometry.CenterX;
-					center[1] = geometry.CenterY;
+					center[0] = geometry.CenterX + ((isFixed) ? 0.0 : RandomDisplacement(0.01));
+					center[1] = geometry.CenterY + ((isFixed) ? 0.0 : RandomDisplacement(0.01));
 					if (this.mDimensions > 2)
 					{
 						// Pinned vertices start on the plane. Others start at a random z in [-L,
