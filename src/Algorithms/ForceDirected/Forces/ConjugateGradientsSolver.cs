@@ -59,19 +59,16 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces {
 		protected override void ComputeDescentDirection() {
 			Int32 n = ItemCount;
 			Int32 m = Dimensions;
-			Double magSquared = 0.0;
+			Double magSquared = DotProduct(mNegativeGradient,mNegativeGradient);
 			if ( mDescentDirection == null || mDescentDirection.GetLength(0) != n ) {
 				mDescentDirection = ForceUtilities.CreateDoubleMatrix(n,m);
 				mPreviousDescentDirection = ForceUtilities.CreateDoubleMatrix(n,m);
 				for ( Int32 j = 0 ; j < n ; ++j ) {
 					for ( Int32 i = 0 ; i < m ; ++i ) {
 						mDescentDirection[j][i] = mNegativeGradient[j][i];
-						magSquared += mNegativeGradient[j][i] * mNegativeGradient[j][i];
 					}
 				}
 			} else {
-				magSquared = DotProduct(mNegativeGradient,mNegativeGradient);
-
 				// Force almost zero: don't move.
 				if ( magSquared < 1e-6 ) {
 					for ( Int32 j = 0 ; j < n ; ++j ) {
