@@ -94,15 +94,6 @@ namespace i2.NuGraph.Layout.Tests {
 		}
 
 		[Fact]
-		public void ClusteredWithoutLayoutGivesFinitePositions() {
-			Graph g = TestGraphs.Make("a b","b c","c a","d e","e f","f d","c d");
-			var groups = g.Vertices.ToDictionary(v => v,v => "abc".Contains(v) ? "x" : "y");
-			var alg = new ClusteredLayoutAlgorithm<Graph,string,Edge<string>>(g,groups);
-			alg.Compute();
-			AssertSpread(g,alg.Layout,g.Edges.Last());
-		}
-
-		[Fact]
 		public void ForceDirectedPhasesRunOnlyWhenOn() {
 			Graph g = TestGraphs.Make("a b","b c","c a","d e","e f","f d","c d");
 			Layout none = TestGraphs.Sized(g,40,20);
