@@ -12,7 +12,7 @@ namespace i2.NuGraph.Layout.Tests {
 
 	public class ForceDirectedTests {
 		/// <summary>A path, a cycle and two triangles joined by an edge, each with 40x20 and with zero-size vertices, all at the origin.</summary>
-		internal static IEnumerable<Tuple<Graph,Layout>> Cases() {
+		private static IEnumerable<Tuple<Graph,Layout>> Cases() {
 			var graphs = new[] {
 				TestGraphs.Make("a b","b c","c d"),
 				TestGraphs.Make("a b","b c","c d","d e","e a"),
@@ -25,7 +25,7 @@ namespace i2.NuGraph.Layout.Tests {
 		}
 
 		/// <summary>Finite centres, no two closer than 30, every edge (but those in skip) between 40 and 160 long.</summary>
-		internal static void AssertSpread(Graph g,Layout layout,params Edge<string>[] skip) {
+		private static void AssertSpread(Graph g,Layout layout,params Edge<string>[] skip) {
 			List<Point> centres = g.Vertices.Select(v => layout.GetCentre(v)).ToList();
 			Assert.All(centres,p => Assert.True(!double.IsNaN(p.X + p.Y) && !double.IsInfinity(p.X + p.Y),p.ToString()));
 			for ( int i = 0 ; i < centres.Count ; i++ )
@@ -35,7 +35,7 @@ namespace i2.NuGraph.Layout.Tests {
 				Assert.InRange(Length(layout,e),40,160);
 		}
 
-		internal static double Length(Layout layout,Edge<string> e) {
+		private static double Length(Layout layout,Edge<string> e) {
 			return ( layout.GetCentre(e.Vertex1) - layout.GetCentre(e.Vertex2) ).Length;
 		}
 
