@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using i2.NuGraph.Layout;
 using i2.NuGraph.Layout.Algorithms.Miscellaneous;
+using i2.NuGraph.Layout.Algorithms.Rank;
 using i2.NuGraph.Layout.Algorithms.Tree;
 using i2.NuGraph.Representations;
 
@@ -18,6 +19,7 @@ namespace i2.NuGraph.Layout.Example {
 	public static class Program {
 		private static readonly Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> Algorithms = new Dictionary<string,Action<Graph,Layout<string,Edge<string>>>> {
 			{ "dummy",(g,l) => new DummyLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "rank",(g,l) => new RankLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "radial",(g,l) => new RadialTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "walkers",(g,l) => new WalkersTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 		};

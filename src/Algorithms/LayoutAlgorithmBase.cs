@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 
 using i2.NuGraph.Algorithms;
+using i2.NuGraph.Compatibility;
 using i2.NuGraph.Concepts;
+using i2.NuGraph.Layout.Compatibility;
 
 namespace i2.NuGraph.Layout.Algorithms
 {
@@ -123,6 +126,31 @@ namespace i2.NuGraph.Layout.Algorithms
         protected double GetHeight(TVertex v)
         {
             return mLayout.GetHeight(v);
+        }
+
+        /// <summary>
+        /// Builds a GmpGraph of the visited graph: a node per vertex and an edge per edge, from
+        /// Vertex1 to Vertex2, each holding its vertex or edge as data. The BralalorLayout holds
+        /// this layout's own geometry objects, so what is written there lands here. Self-loops
+        /// are left out and their paths cleared.
+        /// </summary>
+        protected void BuildGmpGraph(out GmpGraph graph, out BralalorLayout layout)
+        {
+            graph = new GmpGraph();
+            layout = new BralalorLayout();
+            var nodes = new Dictionary<TVertex, GmpNode>();
+            foreach (TVertex v in mVisitedGraph.Vertices)
+            {
+                nodes.Add(v, graph.CreateNodeWithData(v));
+                layout.AddVertex(nodes[v], mLayout.Geometry(v));
+            }
+            foreach (TEdge e in mVisitedGraph.Edges)
+            {
+                if (EqualityComparer<TVertex>.Default.Equals(e.Vertex1, e.Vertex2))
+                    mLayout.ClearEdgePath(e);
+                else
+                    layout.AddEdge(graph.CreateEdgeWithData(nodes[e.Vertex1], nodes[e.Vertex2], e), mLayout.Geometry(e));
+            }
         }
     }
 }

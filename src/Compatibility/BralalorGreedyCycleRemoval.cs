@@ -131,10 +131,10 @@ namespace i2.NuGraph.Layout.Compatibility
 		{
 			int lngNodeCount = mobjGraph.NodeCount;
 
-			// Bucket index is out minus in plus NodeCount, so negative differences stay
-			// non-negative. For example, out 3, in 1 and NodeCount 10 gives 12.
-			mlngMaxBuckets = 2 * lngNodeCount;
-			mlngZeroBucket = lngNodeCount;
+			// Bucket index is out minus in plus EdgeCount, so negative differences stay
+			// non-negative, parallel edges included. For example, out 3, in 1 and EdgeCount 10 gives 12.
+			mlngMaxBuckets = 2 * mobjGraph.EdgeCount;
+			mlngZeroBucket = mobjGraph.EdgeCount;
 			mlngTopBucket = 0;
 			mobjBucketArray = new GmpNodeList[mlngMaxBuckets];
 

@@ -61,6 +61,9 @@ namespace i2.NuGraph.Layout.Compatibility
                 }
             }
 
+            foreach (GmpNode objNode in mobjGraph.AllNodes)
+                mlngMaxRank = Math.Max(mlngMaxRank, objNodeRanks[objNode]);
+
             // The node arrays must have room for dummy nodes created later, or indexing them after
             // SplitEdge would fall outside the array.
             int lngCapacity = mobjGraphCopy.CopyGraph.NodeIndex + lngDummyCount;

@@ -214,13 +214,13 @@ namespace i2.NuGraph.Layout.Compatibility
 					GmpNode objTarget = objEdge.Target;
 					if (isVertical) 
 					{
-						mobjTheLayout.GetSemiHeight (objSource);
-						mobjTheLayout.GetSemiHeight (objTarget);
+						mobjTheLayout.SetCenter (objTarget, 0.0,
+							mobjTheLayout.GetSemiHeight (objSource) + mdblLayerSeparation + mobjTheLayout.GetSemiHeight (objTarget));
 					} 
 					else 
 					{
-						mobjTheLayout.GetSemiWidth	(objSource);
-						mobjTheLayout.GetSemiWidth	(objTarget);
+						mobjTheLayout.SetCenter (objTarget,
+							mobjTheLayout.GetSemiWidth	(objSource) + mdblNodeSeparation + mobjTheLayout.GetSemiWidth	(objTarget), 0.0);
 					}
 
 					// Flips the layout to get the reversed orientations. TopToBottom and
