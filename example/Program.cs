@@ -6,6 +6,7 @@ using System.Windows;
 using i2.NuGraph.Layout;
 using i2.NuGraph.Layout.Algorithms.ForceDirected;
 using i2.NuGraph.Layout.Algorithms.Miscellaneous;
+using i2.NuGraph.Layout.Algorithms.Rank;
 using i2.NuGraph.Layout.Algorithms.Tree;
 using i2.NuGraph.Representations;
 
@@ -23,6 +24,7 @@ namespace i2.NuGraph.Layout.Example {
 			{ "peacock",(g,l) => new PeacockLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "tunkelang",(g,l) => new TunkelangLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "axial",(g,l) => new AxialAlignmentLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "rank",(g,l) => new RankLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "radial",(g,l) => new RadialTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "walkers",(g,l) => new WalkersTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 		};
