@@ -25,6 +25,7 @@ namespace i2.NuGraph.Layout.Example {
 			{ "tunkelang",(g,l) => new TunkelangLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "axial",(g,l) => new AxialAlignmentLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "rank",(g,l) => new RankLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
+			{ "planarrank",(g,l) => new PlanarRankLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "radial",(g,l) => new RadialTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 			{ "walkers",(g,l) => new WalkersTreeLayoutAlgorithm<Graph,string,Edge<string>>(g,l).Compute() },
 		};

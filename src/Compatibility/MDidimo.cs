@@ -202,9 +202,13 @@ namespace i2.NuGraph.Layout.Compatibility
             do
             {
                 objEdgeList.AddLast(objCurrEdge);
-                objNodeQueue.Enqueue(objCurrEdge.Target);
-                objPredEdgeTable[objCurrEdge.Target] = objCurrEdge;
-                objDoneBits[objCurrEdge.Target] = true;
+                // A neighbour joined to the root by parallel edges is queued once, by the first.
+                if (objDoneBits[objCurrEdge.Target] == false)
+                {
+                    objNodeQueue.Enqueue(objCurrEdge.Target);
+                    objPredEdgeTable[objCurrEdge.Target] = objCurrEdge;
+                    objDoneBits[objCurrEdge.Target] = true;
+                }
 
                 // Edges are visited in CyclicPred order around the root, so the above list follows
                 // the rotation from the Large corner.
