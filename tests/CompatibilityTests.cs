@@ -10,10 +10,9 @@ namespace i2.NuGraph.Layout.Tests {
 	public class CompatibilityTests {
 		/// <summary>A twin graph on nodes at the given points, each link "i j" an edge pair, rotations counter-clockwise.</summary>
 		private static GmpGraph Embedded(Point[] at,params string[] links) {
-			var g = new GmpGraph();
-			List<GmpNode> nodes = at.Select(p => g.CreateNodeWithData(p)).ToList();
-			foreach ( int[] ends in links.Select(s => s.Split(' ').Select(int.Parse).ToArray()) )
-				g.SetReversal(g.CreateEdge(nodes[ends[0]],nodes[ends[1]]),g.CreateEdge(nodes[ends[1]],nodes[ends[0]]));
+			GmpGraph g = TestGraphs.Twin(at.Length,links);
+			foreach ( GmpNode node in g.AllNodes )
+				g[node] = at[node.Index - 1];
 			Func<GmpEdge,double> angle = e => {
 				Vector v = (Point)g[e.Target] - (Point)g[e.Source];
 				return Math.Atan2(v.Y,v.X);
@@ -26,15 +25,7 @@ namespace i2.NuGraph.Layout.Tests {
 
 		/// <summary>The face lengths, each face walked once.</summary>
 		private static List<int> FaceLengths(GmpGraph g) {
-			var seen = new HashSet<GmpEdge>();
-			var lengths = new List<int>();
-			foreach ( GmpEdge e in g.AllEdges ) {
-				if ( seen.Contains(e) )
-					continue;
-				for ( GmpEdge f = e; seen.Add(f); f = f.FaceCycleSucc ) {
-				}
-				lengths.Add(MUtility.FaceCycleLength(e));
-			}
+			List<int> lengths = TestGraphs.Faces(g).Select(face => MUtility.FaceCycleLength(face[0])).ToList();
 			lengths.Sort();
 			return lengths;
 		}

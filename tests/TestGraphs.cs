@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using i2.NuGraph.Compatibility;
 using i2.NuGraph.Representations;
 
 namespace i2.NuGraph.Layout.Tests {
@@ -26,6 +28,29 @@ namespace i2.NuGraph.Layout.Tests {
 			foreach ( string v in g.Vertices )
 				layout[v] = new VertexGeometry(0,0,width,height);
 			return layout;
+		}
+
+		/// <summary>A twin graph of n nodes, each link "i j" an edge pair, rotations in creation order.</summary>
+		public static GmpGraph Twin(int n,params string[] links) {
+			var g = new GmpGraph();
+			GmpNode[] nodes = Enumerable.Range(0,n).Select(i => g.CreateNode()).ToArray();
+			foreach ( int[] ends in links.Select(s => s.Split(' ').Select(int.Parse).ToArray()) )
+				g.SetReversal(g.CreateEdge(nodes[ends[0]],nodes[ends[1]]),g.CreateEdge(nodes[ends[1]],nodes[ends[0]]));
+			return g;
+		}
+
+		/// <summary>The face cycles of g, each walked once by FaceCycleSucc.</summary>
+		public static List<List<GmpEdge>> Faces(GmpGraph g) {
+			var seen = new HashSet<GmpEdge>();
+			var faces = new List<List<GmpEdge>>();
+			foreach ( GmpEdge e in g.AllEdges ) {
+				var face = new List<GmpEdge>();
+				for ( GmpEdge f = e; seen.Add(f); f = f.FaceCycleSucc )
+					face.Add(f);
+				if ( face.Count > 0 )
+					faces.Add(face);
+			}
+			return faces;
 		}
 	}
 }
