@@ -58,10 +58,7 @@ namespace i2.NuGraph.Layout.Tests {
 
 		[Fact]
 		public void GreedyCycleRemovalBreaksEveryCycle() {
-			var g = new GmpGraph();
-			GmpNode[] n = Enumerable.Range(0,5).Select(i => g.CreateNode()).ToArray();
-			foreach ( int[] ends in new[] { new[] { 0,1 },new[] { 1,2 },new[] { 2,0 },new[] { 2,3 },new[] { 3,1 },new[] { 3,4 },new[] { 4,0 } } )
-				g.CreateEdge(n[ends[0]],n[ends[1]]);
+			GmpGraph g = TestGraphs.Gmp("0 1","1 2","2 0","2 3","3 1","3 4","4 0");
 			GmpEdgeList feedback = new BralalorGreedyCycleRemoval().DoCycleRemoval(g);
 			Assert.InRange(feedback.Count,1,g.EdgeCount / 2);
 			g.ReverseEdges(feedback);

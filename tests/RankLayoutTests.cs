@@ -86,19 +86,6 @@ namespace i2.NuGraph.Layout.Tests {
 					AssertLayered(graph.Item1,orientation,graph.Item2);
 		}
 
-		/// <summary>A Gmp graph from edges written "a b", each node holding its name; nodes in order of first mention.</summary>
-		private static GmpGraph Gmp(params string[] edges) {
-			var g = new GmpGraph();
-			var nodes = new Dictionary<string,GmpNode>();
-			foreach ( string[] ends in edges.Select(s => s.Split(' ')) ) {
-				foreach ( string v in ends.Where(v => !nodes.ContainsKey(v)) )
-					nodes.Add(v,g.CreateNodeWithData(v));
-				if ( ends.Length == 2 )
-					g.CreateEdgeWithData(nodes[ends[0]],nodes[ends[1]],ends[0] + ends[1]);
-			}
-			return g;
-		}
-
 		private static Dictionary<string,int> Ranks(GmpGraph g,bool balance) {
 			return new BralalorOptNodeRanking { BalanceRanks = balance }.DoRankAssignment(g).ToDictionary(p => (string)g[p.Key],p => p.Value);
 		}
@@ -115,7 +102,7 @@ namespace i2.NuGraph.Layout.Tests {
 
 		[Fact]
 		public void BralalorRankLayoutLaysOutAGmpGraphInItsOwnLayout() {
-			GmpGraph g = Gmp("a b","b c","a c");
+			GmpGraph g = TestGraphs.Gmp("a b","b c","a c");
 			var rank = new BralalorRankLayout(g) { LayerSeparation = 60 };
 			rank.Compute();
 			GmpNode[] n = g.AllNodes.ToArray();
@@ -127,36 +114,36 @@ namespace i2.NuGraph.Layout.Tests {
 		[Fact]
 		public void RanksMakeEdgesShortAndStartEachComponentAtOne() {
 			// Longest paths from the sources would put d on rank 1; the optimum keeps d to c one rank long.
-			Dictionary<string,int> ranks = Ranks(Gmp("a b","b c","d c","e f","g"),false);
+			Dictionary<string,int> ranks = Ranks(TestGraphs.Gmp("a b","b c","d c","e f","g"),false);
 			Assert.Equal(new Dictionary<string,int> { { "a",1 },{ "b",2 },{ "c",3 },{ "d",2 },{ "e",1 },{ "f",2 },{ "g",1 } },ranks);
 		}
 
 		[Fact]
 		public void BalancedRanksSpreadNodesThatCanMove() {
-			Dictionary<string,int> ranks = Ranks(Gmp("a b","b c","c d","a e","e d","a f","f d"),true);
+			Dictionary<string,int> ranks = Ranks(TestGraphs.Gmp("a b","b c","c d","a e","e d","a f","f d"),true);
 			Assert.Equal(new[] { 1,2,2,1 },ranks.Values.GroupBy(r => r).OrderBy(r => r.Key).Select(r => r.Count()));
 		}
 
 		[Fact]
 		public void CycleRemovalReversesAFeedbackSetAndNothingInADag() {
-			GmpGraph g = Gmp("a b","b c","c a","c d","d b");
+			GmpGraph g = TestGraphs.Gmp("a b","b c","c a","c d","d b");
 			GmpEdgeList feedback = new BralalorGreedyCycleRemoval().DoCycleRemoval(g);
 			Dictionary<string,int> ranks = Ranks(g,false);
 			foreach ( GmpEdge e in g.AllEdges )
 				Assert.Equal(feedback.Contains(e),ranks[(string)g[e.Source]] > ranks[(string)g[e.Target]]);
 			Assert.InRange(feedback.Count,1,2);
-			Assert.Equal(0,new BralalorGreedyCycleRemoval().DoCycleRemoval(Gmp(Dag)).Count);
+			Assert.Equal(0,new BralalorGreedyCycleRemoval().DoCycleRemoval(TestGraphs.Gmp(Dag)).Count);
 		}
 
 		[Fact]
 		public void CycleRemovalCopesWithParallelEdges() {
-			GmpGraph g = Gmp("a b","a b","a b","b a");
+			GmpGraph g = TestGraphs.Gmp("a b","a b","a b","b a");
 			Assert.Equal(new[] { "ba" },new BralalorGreedyCycleRemoval().DoCycleRemoval(g).Select(e => (string)g[e]));
 		}
 
 		[Fact]
 		public void DepthFirstOrderGivesATreeNoCrossings() {
-			BralalorHierarchy h = Hierarchy(Gmp("r","x","y","y1","x1","r x","r y","x x1","y y1"));
+			BralalorHierarchy h = Hierarchy(TestGraphs.Gmp("r","x","y","y1","x1","r x","r y","x x1","y y1"));
 			Assert.Equal(1,h.CrossCount());
 			new BralalorHierarchyOrdering(h).DoOrderAssignment();
 			Assert.Equal(0,h.CrossCount());
@@ -165,12 +152,12 @@ namespace i2.NuGraph.Layout.Tests {
 
 		[Fact]
 		public void CrossingReductionNeverEndsWithMoreCrossingsThanItStarted() {
-			BralalorHierarchy h = Hierarchy(Gmp("a","b","c","d","e","f","a f","b e","c d"));
+			BralalorHierarchy h = Hierarchy(TestGraphs.Gmp("a","b","c","d","e","f","a f","b e","c d"));
 			Assert.Equal(3,h.CrossCount());
 			new BralalorSugiyamaOrdering(h).DoOrderAssignment();
 			Assert.Equal(0,h.CrossCount());
 			var rnd = new Random(5);
-			h = Hierarchy(Gmp(Enumerable.Range(0,60).Select(i => rnd.Next(25)).Select(i => "v" + i + " v" + (i + 1 + rnd.Next(24)) % 25).ToArray()));
+			h = Hierarchy(TestGraphs.Gmp(Enumerable.Range(0,60).Select(i => rnd.Next(25)).Select(i => "v" + i + " v" + (i + 1 + rnd.Next(24)) % 25).ToArray()));
 			new BralalorHierarchyOrdering(h).DoOrderAssignment();
 			int before = h.CrossCount();
 			new BralalorSugiyamaOrdering(h).DoOrderAssignment();

@@ -30,6 +30,19 @@ namespace i2.NuGraph.Layout.Tests {
 			return layout;
 		}
 
+		/// <summary>A Gmp graph from edges written "a b", each node holding its name; nodes in order of first mention.</summary>
+		public static GmpGraph Gmp(params string[] edges) {
+			var g = new GmpGraph();
+			var nodes = new Dictionary<string,GmpNode>();
+			foreach ( string[] ends in edges.Select(s => s.Split(' ')) ) {
+				foreach ( string v in ends.Where(v => !nodes.ContainsKey(v)) )
+					nodes.Add(v,g.CreateNodeWithData(v));
+				if ( ends.Length == 2 )
+					g.CreateEdgeWithData(nodes[ends[0]],nodes[ends[1]],ends[0] + ends[1]);
+			}
+			return g;
+		}
+
 		/// <summary>A twin graph of n nodes, each link "i j" an edge pair, rotations in creation order.</summary>
 		public static GmpGraph Twin(int n,params string[] links) {
 			var g = new GmpGraph();
