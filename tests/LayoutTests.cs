@@ -7,11 +7,8 @@ using Xunit;
 namespace i2.NuGraph.Layout.Tests {
 	public class LayoutTests {
 		private static Layout<string,Edge<string>> TwoVertices(out Edge<string> e) {
-			var g = new BidirectionalGraph<string,Edge<string>>(false,false);
-			g.AddVertex("a");
-			g.AddVertex("b");
-			e = new Edge<string>("a","b");
-			g.AddEdge(e);
+			var g = TestGraphs.Make("a b");
+			e = g.Edges.First();
 			var layout = LayoutUtilities.CreateLayout<BidirectionalGraph<string,Edge<string>>,string,Edge<string>>(g);
 			layout["a"] = new VertexGeometry(0,0,40,20);
 			layout["b"] = new VertexGeometry(100,50,40,20);
