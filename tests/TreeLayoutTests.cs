@@ -82,9 +82,9 @@ namespace i2.NuGraph.Layout.Tests {
 			var g = TestGraphs.Make(Tree);
 			var layout = TestGraphs.Sized(g,40,20);
 			new Radial(g,layout) { AutoScale = true,Bounds = new Rect(0,0,400,300),RadiusIncrement = 50 }.Compute();
-			// 3 * (300 / 2 - 30) / 2 levels
-			Assert.Equal(180,Distance(layout,"a"),6);
-			Assert.Equal(360,Distance(layout,"c3"),6);
+			// (300 / 2 - 30) / 2 levels
+			Assert.Equal(60,Distance(layout,"a"),6);
+			Assert.Equal(120,Distance(layout,"c3"),6);
 		}
 
 		[Fact]

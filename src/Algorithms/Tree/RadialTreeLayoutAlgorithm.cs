@@ -119,9 +119,9 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         }
         void                                                                                                            SetScale                (Rect bounds) {
             // For example, Bounds of 400 by 300 gives r = 150. With depth 3 the increment becomes
-            // 3 * (150 - 30) / 3 = 120. A depth of 0 leaves the increment unchanged.
+            // (150 - 30) / 3 = 40. A depth of 0 leaves the increment unchanged.
             var r = Math.Min(bounds.Width, bounds.Height) / 2;
-            if (mMaxDepth > 0)  {  mRadiusIncrement = (3 * (r - MARGIN)) / mMaxDepth;  }
+            if (mMaxDepth > 0)  {  mRadiusIncrement = (r - MARGIN) / mMaxDepth;  }
         }
         /// <summary>
         /// Returns a relative weight, not radians. PerformLayout later divides it by the parent's
