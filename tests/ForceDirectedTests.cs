@@ -133,6 +133,7 @@ namespace i2.NuGraph.Layout.Tests {
 			int i = 0;
 			foreach ( string v in g.Vertices )
 				layout.SetCenter(v,10 * i,7 * ( i++ % 3 ));
+			layout.SetCenter("e",0,0); // on a's spot
 			var alg = new ForceDirectedLayoutAlgorithm<Graph,string,Edge<string>>(g,layout);
 			alg.RunPhase0 = false;
 			alg.Compute();

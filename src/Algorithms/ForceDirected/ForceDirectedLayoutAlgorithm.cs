@@ -573,6 +573,11 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             double d = cell.com[0] - item.Location[0];
             double d2 = cell.com[1] - item.Location[1];
             double d3 = Math.Sqrt(d*d + d2*d2);
+            if (d3 == 0) {
+                d = mForceSimulator.RandomDisplacement(0.01);
+                d2 = mForceSimulator.RandomDisplacement(0.01);
+                d3 = Math.Sqrt(d*d + d2*d2);
+            }
             //
             double delta = 0;
             if (mForceSimulator.ForceMode == XForceMode.Phase1) {
