@@ -61,6 +61,9 @@ namespace i2.NuGraph.Layout.Tests {
 				alg.Compute();
 				AssertSpread(c.Item1,c.Item2);
 			}
+			// A graph without vertices runs through as well.
+			Graph empty = TestGraphs.Make();
+			new PeacockLayoutAlgorithm<Graph,string,Edge<string>>(empty,TestGraphs.Sized(empty,40,20)) { ClassicMode = classic }.Compute();
 		}
 
 		[Fact]
@@ -124,6 +127,19 @@ namespace i2.NuGraph.Layout.Tests {
 			alg.Compute();
 			Assert.NotEqual(Centres(g,phase1),Centres(g,phase2));
 			AssertSpread(g,phase2);
+		}
+
+		[Fact]
+		public void ForceDirectedPhase2TakesASelfLoopAndVerticesOnOneSpot() {
+			Graph g = TestGraphs.Make("a b","b c","c a","b b");
+			Layout layout = TestGraphs.Sized(g,40,20);
+			var alg = new ForceDirectedLayoutAlgorithm<Graph,string,Edge<string>>(g,layout);
+			alg.RunPhase0 = false;
+			alg.RunPhase1 = false;
+			alg.RunPhase2 = true;
+			alg.VertexEdgeRepulsion = true;
+			alg.Compute();
+			AssertSpread(g,layout,g.Edges.Last());
 		}
 
 		[Fact]

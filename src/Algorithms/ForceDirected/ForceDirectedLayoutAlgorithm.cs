@@ -669,6 +669,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             //
             double len1 = ForceUtilities.VecDist(item.Location, item1.Location);
             double len2 = ForceUtilities.VecDist(item.Location, item2.Location);
+            // An item on an endpoint has no direction from it; the vertex-vertex repulsion parts them.
+            if (len1 == 0 || len2 == 0) { return; }
             for (int i = 0; i < dim; i++) {
                 // The reaction is shared between the two endpoints by how close the nearest point
                 // lies to each. At alpha 0.25, item1 takes three quarters and item2 one quarter.
@@ -690,9 +692,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
                 dot += (item.Location[i] - item1.Location[i]) *
                     (item2.Location[i] - item1.Location[i]);
             }
-            // If the two endpoints coincide, dist is 0 and a becomes NaN or infinity; the clamps
-            // catch infinity but not NaN.
-            double a = dot/(dist*dist);
+            // If the two endpoints coincide, as for a self-loop, the segment is a point and a is 0.
+            double a = dist == 0 ? 0 : dot/(dist*dist);
             if (a < 0) { a = 0; }
             if (a > 1) { a = 1; }
             return a;

@@ -1212,8 +1212,9 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                     mobjLeafClumps.Add(objClump);
                 }
 
-                // Build a clump tree.
-                mobjTopClump = BuildClumpTree(0,lngForceItemCount - 1,0,0);
+                // Build a clump tree; a graph without vertices has none.
+                if (lngForceItemCount > 0)
+                    mobjTopClump = BuildClumpTree(0,lngForceItemCount - 1,0,0);
             }
 
             // Given leaf clumps, build a clump tree.
@@ -1274,7 +1275,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 if (mlngRepulsionCount == 0)
                 {
                     // Correct repulsive forces.
-                    mobjTopClump.ComputeRepulsiveForces(dblAlpha,this);
+                    if (mobjTopClump != null)
+                        mobjTopClump.ComputeRepulsiveForces(dblAlpha,this);
                     mlngRepulsionCount = mlngRepulsionFrequency;
                 }
                 else
@@ -2433,8 +2435,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
             {
                 // The force stored on a cell applies to every item inside it. It is added into
                 // each child on the way down, so a leaf ends up with the sum of the forces on all
-                // its ancestors. Cells are only made when a point is inserted, so a leaf reached
-                // here has a value.
+                // its ancestors. Cells are only made when a point is inserted, so only the root of
+                // an empty graph is a leaf without a value.
                 if (n.hasChildren)
                 {
                     // Visit each non-null child, modifying its repulsive force.
@@ -2453,7 +2455,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                         }
                     }
                 }
-                else
+                else if (n.value != null)
                 {
                     // Final assignment to force items from cells.
                     n.value.Force[0] += n.force[0];
