@@ -164,7 +164,8 @@ namespace i2.NuGraph.Layout.Tests {
 			// a's subtree widens to the right at depth 3 and c's to the left, with the leaf b between.
 			var g = TestGraphs.Make("r a","r b","r c","a a1","a a2","a2 x1","a2 x2","a2 x3","c c1","c c2","c1 y1","c1 y2","c1 y3");
 			var layout = TestGraphs.Sized(g,40,20);
-			new Walkers(g,layout).Compute();
+			var walkers = new Walkers(g,layout);
+			walkers.Compute();
 			AssertParentsCentred(g,v => layout.GetCentre(v).X);
 			var levels = new[] { new[] { "a","b","c" },new[] { "a1","a2","c1","c2" },new[] { "x1","x2","x3","y1","y2","y3" } };
 			foreach ( string[] level in levels ) {
@@ -177,6 +178,10 @@ namespace i2.NuGraph.Layout.Tests {
 			Assert.Equal(40 + 40,layout.GetCentre("y1").X - layout.GetCentre("x3").X,6);
 			// The shift that parts a and c is shared out, so the leaf b ends midway between them.
 			Assert.Equal(layout.GetCentre("r").X,layout.GetCentre("b").X,6);
+			// A second run on the same instance gives the same layout.
+			var first = g.Vertices.Select(v => layout.GetCentre(v)).ToList();
+			walkers.Compute();
+			Assert.Equal(first,g.Vertices.Select(v => layout.GetCentre(v)));
 		}
 	}
 }

@@ -237,8 +237,8 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         public WalkersTreeLayoutAlgorithm(TGraph visitedGraph, Layout<TVertex, TEdge> layout) :
             base(visitedGraph, layout)
         {
-            // Working state and tree links reflect the graph as it is now. Vertices added later
-            // have no entries, and lookups for them throw KeyNotFoundException.
+            // Tree links reflect the graph as it is now. Vertices added later have no entries, and
+            // lookups for them throw KeyNotFoundException.
             mVertexParams = new Dictionary<TVertex, Params>();
             TGraph g = base.VisitedGraph;
             foreach (TVertex v in g.Vertices)
@@ -325,6 +325,12 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
             m_maxDepth = 0;
             m_ax = 0.0;
             m_ay = 0.0;
+            // Each run starts from fresh level extents and per-vertex state.
+            m_depths = new double[10];
+            foreach (TVertex v in VisitedGraph.Vertices)
+            {
+                mVertexParams[v] = new Params(v);
+            }
 
             // Root is null when every vertex has a parent, and the dictionary lookup then throws
             // on the null key.
