@@ -54,12 +54,11 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
         /// </summary>
         protected override void                                                                                         InternalCompute             ()              {  if (InitializeLayout())  PerformLayout( );  }
         /// <summary>
-        /// Resets the remembered root on every run. Unless SetAngularBounds was called, the sweep is
-        /// a full circle starting at angle 0.
+        /// Keeps the root of the last run, so CalculateAngularBounds can turn the sweep when the root
+        /// changes. Unless SetAngularBounds was called, the sweep is a full circle starting at angle 0.
         /// </summary>
         bool                                                                                                            InitializeLayout        ()  {
         	Layout.ClearAllEdgePaths();
-            mPreviousRoot    = default(TVertex);
         
         //  perform initializations at the beginning of the algorithm
             if (! mSetTheta)  {  mTheta1 = 0;  mTheta2 = mTheta1 + 2 * Math.PI;  }
@@ -167,7 +166,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
             // reached first, the current bounds are kept.
             while (true) {
                 parent = mTree.ParentVertex (last);
-                if (parent.Equals(r) )        {
+                if (r.Equals(parent) )        {
                   break;
                 }
                 if (null == parent )  {
