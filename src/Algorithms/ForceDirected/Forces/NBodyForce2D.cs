@@ -291,10 +291,14 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
                 }
 
                 // The item kept on a node that also has children is not reached by the child loop,
-                // so it is applied here, skipping the item itself.
+                // so it is applied here on its own, skipping the item itself.
                 if (!minDistanceValid && n.value != null && !(n.value == item))
                 {
-                    interaction(item, n);
+                    QuadTreeNode stored = factory.GetQuadTreeNode();
+                    stored.value = n.value;
+                    CalculateMass(stored);
+                    interaction(item, stored);
+                    factory.Reclaim(stored);
                 }
             }
         }
