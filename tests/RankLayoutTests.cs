@@ -178,10 +178,11 @@ namespace i2.NuGraph.Layout.Tests {
 
 		[Fact]
 		public void VerticesWithoutEdgesShareOneLayer() {
-			var g = TestGraphs.Make("a","b","c");
-			var layout = TestGraphs.Sized(g,40,20);
-			new Rank(g,layout) { VertexSeparation = 30 }.Compute();
-			Assert.Equal(new[] { new Point(0,0),new Point(70,0),new Point(140,0) },g.Vertices.Select(v => layout.GetCentre(v)));
+			foreach ( Graph g in new[] { TestGraphs.Make("a","b","c"),TestGraphs.Make("a","b") } ) {
+				var layout = TestGraphs.Sized(g,40,20);
+				new Rank(g,layout) { VertexSeparation = 30 }.Compute();
+				Assert.Equal(new[] { new Point(0,0),new Point(70,0),new Point(140,0) }.Take(g.VertexCount),g.Vertices.Select(v => layout.GetCentre(v)));
+			}
 		}
 
 		[Fact]

@@ -162,20 +162,20 @@ namespace i2.NuGraph.Layout.Compatibility
 				}
 				else if (mobjTheGraph.NodeCount == 2)
 				{
-					// Assumes a two-node graph has at least one edge; with none, First gives no
-					// edge and Source cannot be read.
+					// Two nodes without an edge share one layer and are set apart along it, by the
+					// other separation.
 					GmpEdge objEdgeAB = mobjTheGraph.AllEdges.First;
-					GmpNode objNodeA = objEdgeAB.Source;
+					GmpNode objNodeA = objEdgeAB != null ? objEdgeAB.Source : mobjTheGraph.AllNodes.First;
 					mobjTheLayout.SetCenter(objNodeA, 0, 0);
 
 					bool blnIsHeightLayer = (menmOrientation == BralalorHierarchyOrientation.TopToBottom |
 					                        menmOrientation == BralalorHierarchyOrientation.BottomToTop);
 
-					GmpNode objNodeB = objEdgeAB.Target;
+					GmpNode objNodeB = objEdgeAB != null ? objEdgeAB.Target : mobjTheGraph.AllNodes.Last;
 					double dblX = 0;
 					double dblY = 0;
 
-					if (blnIsHeightLayer)
+					if (blnIsHeightLayer == (objEdgeAB != null))
 					{
 						dblX = 0;
 						// Centre distance equals both half sizes plus the gap, e.g. half heights

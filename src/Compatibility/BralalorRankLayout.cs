@@ -204,15 +204,16 @@ namespace i2.NuGraph.Layout.Compatibility
 
 				else if(mobjTheGraph.NodeCount == 2) 
 				{
-					// With two nodes, the source of the first edge is placed at the origin.
+					// With two nodes, the source of the first edge is placed at the origin. Two nodes
+					// without an edge share one layer and are set apart along it, by the other separation.
 					GmpEdge objEdge = mobjTheGraph.AllEdges.First;
-					GmpNode objSource = objEdge.Source;
+					GmpNode objSource = objEdge != null ? objEdge.Source : mobjTheGraph.AllNodes.First;
 					mobjTheLayout.SetCenter (objSource, 0.0, 0.0);
 
 					bool isVertical = (menmOrientation == BralalorHierarchyOrientation.TopToBottom 
 						| menmOrientation == BralalorHierarchyOrientation.BottomToTop);
-					GmpNode objTarget = objEdge.Target;
-					if (isVertical) 
+					GmpNode objTarget = objEdge != null ? objEdge.Target : mobjTheGraph.AllNodes.Last;
+					if (isVertical == (objEdge != null)) 
 					{
 						mobjTheLayout.SetCenter (objTarget, 0.0,
 							mobjTheLayout.GetSemiHeight (objSource) + mdblLayerSeparation + mobjTheLayout.GetSemiHeight (objTarget));
