@@ -136,8 +136,8 @@ namespace i2.NuGraph.Layout.Tests {
 		}
 
 		[Fact]
-		public void CycleRemovalCopesWithParallelEdges() {
-			GmpGraph g = TestGraphs.Gmp("a b","a b","a b","b a");
+		public void CycleRemovalCopesWithParallelEdgesAndSelfLoops() {
+			GmpGraph g = TestGraphs.Gmp("a b","a b","a b","b a","b b");
 			Assert.Equal(new[] { "ba" },new BralalorGreedyCycleRemoval().DoCycleRemoval(g).Select(e => (string)g[e]));
 		}
 

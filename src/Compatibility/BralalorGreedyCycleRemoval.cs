@@ -280,6 +280,8 @@ namespace i2.NuGraph.Layout.Compatibility
             foreach (GmpEdge objEdge in objInEdgeList)
             {
 				GmpNode objChild = objEdge.Source;
+				// A self-loop joins the node to itself, which has just left its bucket.
+				if (objChild == objNode) continue;
 				RemoveNodeFromBucket(objChild);
 				mobjOutEdges[objChild].Remove(objEdge);
 				InsertNodeInBucket(objChild);
@@ -290,6 +292,7 @@ namespace i2.NuGraph.Layout.Compatibility
                 foreach (GmpEdge objEdge in objOutEdgeList)
                 {
 					GmpNode objParent = objEdge.Target;
+					if (objParent == objNode) continue;
 					RemoveNodeFromBucket(objParent);
 					mobjInEdges[objParent].Remove(objEdge);
 					InsertNodeInBucket(objParent);
