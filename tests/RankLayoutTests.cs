@@ -133,6 +133,15 @@ namespace i2.NuGraph.Layout.Tests {
 				Assert.Equal(feedback.Contains(e),ranks[(string)g[e.Source]] > ranks[(string)g[e.Target]]);
 			Assert.InRange(feedback.Count,1,2);
 			Assert.Equal(0,new BralalorGreedyCycleRemoval().DoCycleRemoval(TestGraphs.Gmp(Dag)).Count);
+
+			// A ranking used on a DAG still removes the cycles of the next graph, and balancing keeps
+			// the reversed edges reversed: here a c is reversed, and c must stay above a.
+			var ranking = new BralalorOptNodeRanking { BalanceRanks = true };
+			ranking.DoRankAssignment(TestGraphs.Gmp(Dag));
+			g = TestGraphs.Gmp("b c","e j","f a","i h","a h","l a","c j","c j","j l","h e","a c","i e");
+			GmpNodeMap<int> balanced = ranking.DoRankAssignment(g);
+			foreach ( GmpEdge e in g.AllEdges )
+				Assert.Equal(ranking.FeedBackEdges.Contains(e),balanced[e.Source] > balanced[e.Target]);
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using i2.NuGraph.Compatibility;
 using i2.NuGraph.Algorithms.Utilities.NetworkSimplex;
@@ -136,8 +137,6 @@ namespace i2.NuGraph.Layout.Compatibility
 				// Greedy removal returns the edges that must be reversed; an empty list means the
 				// graph was already acyclic.
 				objEdgeList = greedy.DoCycleRemoval(mobjGraph);
-				// Account for any reversed edge removed by greedy algorithm.
-				mblnIsAcyclic = objEdgeList.Count == 0;
 			}
 
 			// exit
@@ -259,12 +258,15 @@ namespace i2.NuGraph.Layout.Compatibility
 				// now work out where we can move this node
 				int lngDestMin;
 				int lngDestMax;
+				// The edges as the solver saw them: one reversed for cycle removal runs the other way.
+				GmpEdgeList objOutEdges = new GmpEdgeList(objNode.OutEdges.Where(e => !mobjFeedBackEdges.Contains(e)).Concat(objNode.InEdges.Where(e => mobjFeedBackEdges.Contains(e))));
+				GmpEdgeList objInEdges = new GmpEdgeList(objNode.InEdges.Where(e => !mobjFeedBackEdges.Contains(e)).Concat(objNode.OutEdges.Where(e => mobjFeedBackEdges.Contains(e))));
 
 				// look for highest rank where this node can go
 				int lngWeightOut = 0;
-				// A node may move only between the rank just below its lowest predecessor and the
-				// rank just above its highest successor, which keeps every edge pointing downward.
-				if (objNode.OutDegree == 0) 
+				// A node may move only between the rank its edge delta below its lowest predecessor and
+				// the rank its edge delta above its highest successor, which keeps every edge pointing downward.
+				if (objOutEdges.Count == 0) 
 				{
 					// no outgoing edges: node cannot move down
 					lngDestMax = objNodeRanks[objNode];
@@ -273,11 +275,11 @@ namespace i2.NuGraph.Layout.Compatibility
 				{
 					// get the highest rank
 					lngDestMax = objNse.MaxRank + 1;
-					foreach(GmpEdge objEdge in objNode.OutEdges) {
+					foreach(GmpEdge objEdge in objOutEdges) {
 
-						GmpNode objNodeDest = objEdge.Target;
+						GmpNode objNodeDest = objEdge.Opposite(objNode);
 						int lngArcId = lngEdgeIdArray[objEdge];
-						int lngNodeDestRank = objNodeRanks[objNodeDest];
+						int lngNodeDestRank = objNodeRanks[objNodeDest] - GetEdgeDelta(objEdge) + 1;
  						int lngWeight = objNse.GetArcWeight(lngArcId);
  						lngWeightOut = lngWeightOut + lngWeight;
 
@@ -292,7 +294,7 @@ namespace i2.NuGraph.Layout.Compatibility
 
 				// look for lowest rank where this node can go
 				int lngWeightIn = 0;
-				if (objNode.InDegree == 0) 
+				if (objInEdges.Count == 0) 
 				{
 					// no incoming edges: node cannot move up
 					lngDestMin = objNodeRanks[objNode];
@@ -301,12 +303,12 @@ namespace i2.NuGraph.Layout.Compatibility
 				{
 					// get the lowest rank
 					lngDestMin = -1;
-					foreach(GmpEdge objEdge in objNode.InEdges) {
-						GmpNode objNodeSource = objEdge.Source;
+					foreach(GmpEdge objEdge in objInEdges) {
+						GmpNode objNodeSource = objEdge.Opposite(objNode);
 						int lngArcId = lngEdgeIdArray[objEdge];
 						int lngWeight = objNse.GetArcWeight(lngArcId);
 						lngWeightIn = lngWeightIn + lngWeight;
-						int lngNodeSourceRank = objNodeRanks[objNodeSource];
+						int lngNodeSourceRank = objNodeRanks[objNodeSource] + GetEdgeDelta(objEdge) - 1;
 						if (lngNodeSourceRank > lngDestMin) {
 							lngDestMin = lngNodeSourceRank;
 						}
