@@ -171,6 +171,17 @@ namespace i2.NuGraph.Layout.Tests {
 			int before = h.CrossCount();
 			new BralalorSugiyamaOrdering(h).DoOrderAssignment();
 			Assert.InRange(h.CrossCount(),0,before);
+
+			// The constrained heuristic keeps locked x, y and b in order; x and y, with no edge up,
+			// take their place from b.
+			GmpGraph g = TestGraphs.Gmp("x","y","u","a b","b c","b d","x d","y d","u d");
+			h = Hierarchy(g);
+			foreach ( GmpNode n in g.AllNodes.Where(n => new[] { "x","y","b" }.Contains((string)g[n])) )
+				h.SetNodeLock(h.GraphCopy.CopyNode(n),true);
+			Assert.Equal(3,h.CrossCount());
+			new BralalorSugiyamaOrdering(h) { ConstrainedTwoLayerHeuristic = true }.DoOrderAssignment();
+			Assert.Equal("x u y b",Names(h,2));
+			Assert.Equal(0,h.CrossCount());
 		}
 
 		[Fact]

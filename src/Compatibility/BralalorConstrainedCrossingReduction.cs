@@ -197,8 +197,9 @@ namespace i2.NuGraph.Layout.Compatibility
 					double dblBarycentre2 = objRecord2.Barycentre;
 					int lngDegree2 = objRecord2.Degree;
 					// Degree-weighted mean, for example 2 at 1.0 and 1 at 4.0 gives 2.0 with
-					// degree 3.
-					objRecord1.Barycentre = (lngDegree1*dblBarycentre1+lngDegree2*dblBarycentre2)/(lngDegree1+lngDegree2);
+					// degree 3. Two records without edges keep the first barycentre.
+					if(lngDegree1+lngDegree2 > 0)
+						objRecord1.Barycentre = (lngDegree1*dblBarycentre1+lngDegree2*dblBarycentre2)/(lngDegree1+lngDegree2);
 					objRecord1.Degree = lngDegree1+lngDegree2;
 					// An emptied record sorts last and, with sortableCount lowered, lies beyond
 					// the range GeneratePositions reads.
