@@ -286,8 +286,8 @@ namespace i2.NuGraph.Layout.Compatibility
 				GmpEdge objEdge1 = mobjNonPlanarEdges.First;
 
 				// Walks removed edges two at a time as edge and reversal pairs, restoring a pair
-				// whenever it joins two blocks.
-				while(lngBlockCount > 1)
+				// whenever it joins two blocks, until none is left if the graph itself is disconnected.
+				while(lngBlockCount > 1 && objEdge1 != null)
 				{
 					GmpEdge objEdge2 = mobjNonPlanarEdges.Succ(objEdge1);
 					GmpNode objBlock1 = objBlocks.FindCanonical(objEdge1.Source);
