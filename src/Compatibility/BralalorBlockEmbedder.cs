@@ -155,7 +155,7 @@ namespace i2.NuGraph.Layout.Compatibility
 		}
 
 
-		public void GetCompareNodesFn(Comparison<GmpNode> CompareNodesFn, Boolean CompareDirect)
+		public void GetCompareNodesFn(out Comparison<GmpNode> CompareNodesFn, out Boolean CompareDirect)
 		{
 			CompareNodesFn = mobjCompareNodes;
 			CompareDirect = mblnCompareDirect;
