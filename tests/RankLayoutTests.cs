@@ -133,11 +133,20 @@ namespace i2.NuGraph.Layout.Tests {
 				Assert.Equal(feedback.Contains(e),ranks[(string)g[e.Source]] > ranks[(string)g[e.Target]]);
 			Assert.InRange(feedback.Count,1,2);
 			Assert.Equal(0,new BralalorGreedyCycleRemoval().DoCycleRemoval(TestGraphs.Gmp(Dag)).Count);
+
+			// A ranking used on a DAG still removes the cycles of the next graph, and balancing keeps
+			// the reversed edges reversed: here a c is reversed, and c must stay above a.
+			var ranking = new BralalorOptNodeRanking { BalanceRanks = true };
+			ranking.DoRankAssignment(TestGraphs.Gmp(Dag));
+			g = TestGraphs.Gmp("b c","e j","f a","i h","a h","l a","c j","c j","j l","h e","a c","i e");
+			GmpNodeMap<int> balanced = ranking.DoRankAssignment(g);
+			foreach ( GmpEdge e in g.AllEdges )
+				Assert.Equal(ranking.FeedBackEdges.Contains(e),balanced[e.Source] > balanced[e.Target]);
 		}
 
 		[Fact]
-		public void CycleRemovalCopesWithParallelEdges() {
-			GmpGraph g = TestGraphs.Gmp("a b","a b","a b","b a");
+		public void CycleRemovalCopesWithParallelEdgesAndSelfLoops() {
+			GmpGraph g = TestGraphs.Gmp("a b","a b","a b","b a","b b");
 			Assert.Equal(new[] { "ba" },new BralalorGreedyCycleRemoval().DoCycleRemoval(g).Select(e => (string)g[e]));
 		}
 
@@ -162,6 +171,17 @@ namespace i2.NuGraph.Layout.Tests {
 			int before = h.CrossCount();
 			new BralalorSugiyamaOrdering(h).DoOrderAssignment();
 			Assert.InRange(h.CrossCount(),0,before);
+
+			// The constrained heuristic keeps locked x, y and b in order; x and y, with no edge up,
+			// take their place from b.
+			GmpGraph g = TestGraphs.Gmp("x","y","u","a b","b c","b d","x d","y d","u d");
+			h = Hierarchy(g);
+			foreach ( GmpNode n in g.AllNodes.Where(n => new[] { "x","y","b" }.Contains((string)g[n])) )
+				h.SetNodeLock(h.GraphCopy.CopyNode(n),true);
+			Assert.Equal(3,h.CrossCount());
+			new BralalorSugiyamaOrdering(h) { ConstrainedTwoLayerHeuristic = true }.DoOrderAssignment();
+			Assert.Equal("x u y b",Names(h,2));
+			Assert.Equal(0,h.CrossCount());
 		}
 
 		[Fact]
@@ -178,10 +198,11 @@ namespace i2.NuGraph.Layout.Tests {
 
 		[Fact]
 		public void VerticesWithoutEdgesShareOneLayer() {
-			var g = TestGraphs.Make("a","b","c");
-			var layout = TestGraphs.Sized(g,40,20);
-			new Rank(g,layout) { VertexSeparation = 30 }.Compute();
-			Assert.Equal(new[] { new Point(0,0),new Point(70,0),new Point(140,0) },g.Vertices.Select(v => layout.GetCentre(v)));
+			foreach ( Graph g in new[] { TestGraphs.Make("a","b","c"),TestGraphs.Make("a","b") } ) {
+				var layout = TestGraphs.Sized(g,40,20);
+				new Rank(g,layout) { VertexSeparation = 30 }.Compute();
+				Assert.Equal(new[] { new Point(0,0),new Point(70,0),new Point(140,0) }.Take(g.VertexCount),g.Vertices.Select(v => layout.GetCentre(v)));
+			}
 		}
 
 		[Fact]
