@@ -357,8 +357,8 @@ namespace i2.NuGraph.Layout.Compatibility
 						do
 						{
 							lngEdgeCount++;
-							GmpEdge objM = (GmpEdge) objBlockGraph[objOuterNodeEdge];
-							objEdgeEmbedMap[ objM ]=lngEdgeCount;
+							GmpEdge objEdge = (GmpEdge) objBlockGraph[objOuterNodeEdge];
+							objEdgeEmbedMap[ objEdge ]=lngEdgeCount;
 
 							// Walks the full cyclic adjacency of the block node and stops when it
 							// is back at the start edge, so every block edge at the node is ranked
@@ -380,9 +380,9 @@ namespace i2.NuGraph.Layout.Compatibility
 						do
 						{
 							lngEdgeCount++;
-							GmpEdge objM = (GmpEdge) objBlockGraph[objOuterNodeEdge];
+							GmpEdge objEdge = (GmpEdge) objBlockGraph[objOuterNodeEdge];
 
-							objEdgeEmbedMap[objM] = lngEdgeCount;
+							objEdgeEmbedMap[objEdge] = lngEdgeCount;
 
 							objOuterNodeEdge = objBlockKeyNode.AdjEdges.CyclicSucc(objOuterNodeEdge);
 						}
@@ -404,9 +404,9 @@ namespace i2.NuGraph.Layout.Compatibility
 					do
 					{
 						lngEdgeCount++;
-						GmpEdge objM = (GmpEdge) objBlockGraph[objOuterNodeEdge];
+						GmpEdge objEdge = (GmpEdge) objBlockGraph[objOuterNodeEdge];
 
-						objEdgeEmbedMap[objM] = lngEdgeCount;
+						objEdgeEmbedMap[objEdge] = lngEdgeCount;
 
 						objOuterNodeEdge = objBlockKeyNode.AdjEdges.CyclicSucc(objOuterNodeEdge);
 					}
@@ -559,12 +559,12 @@ namespace i2.NuGraph.Layout.Compatibility
 
 			// Returns null if no adjacent edge maps to an outer edge. The callers dereference the
 			// result, so the node must lie on the outer face.
-			foreach(GmpEdge objEdge in objBlockNode.AdjEdges)
+			foreach(GmpEdge objBlockEdge in objBlockNode.AdjEdges)
 			{
-				GmpEdge objBlockEdge = (GmpEdge) objBlockGraph[ objEdge];
+				GmpEdge objEdge = (GmpEdge) objBlockGraph[ objBlockEdge];
 
-				if (objOuterEdges.Contains(objBlockEdge))
-					return (objEdge);
+				if (objOuterEdges.Contains(objEdge))
+					return (objBlockEdge);
 			}
 			return (null);
 		}
@@ -584,7 +584,7 @@ namespace i2.NuGraph.Layout.Compatibility
 			mobjGraph.HideEdges(mobjExclusionEdges);
 
 
-			GmpEdgeList objSpectacleOuteredges = new GmpEdgeList();
+			GmpEdgeList objSmallAngleEdges = new GmpEdgeList();
 
 			foreach(GmpArtic objArtic in objBAT.Artics)
 			{
@@ -608,7 +608,7 @@ namespace i2.NuGraph.Layout.Compatibility
 							&&!Object.ReferenceEquals(objBlock, objArticBlock)		//not the parent edge
 							&&!Object.ReferenceEquals(objSuccBlock, objArticBlock) )	//is not the parent edge
 						{
-							objSpectacleOuteredges.AddLast(objEdge);
+							objSmallAngleEdges.AddLast(objEdge);
 						}
 
 
@@ -622,7 +622,7 @@ namespace i2.NuGraph.Layout.Compatibility
 
 			GmpEdgeMap<BralalorAngleLabel> objResult = new GmpEdgeMap<BralalorAngleLabel>();
 
-			foreach(GmpEdge objEdge in objSpectacleOuteredges)
+			foreach(GmpEdge objEdge in objSmallAngleEdges)
 				objResult[ objEdge ] = BralalorAngleLabel.Small;
 
 			// Reset state of exluded display
@@ -749,10 +749,10 @@ namespace i2.NuGraph.Layout.Compatibility
 					{
 						// When the comparison is not direct, the nodes are mapped through their
 						// graph to the nodes behind them before the caller's function is applied.
-						GmpGraph objMmpCurrMastergraph = objNodeA.Graph;
+						GmpGraph objGraph = objNodeA.Graph;
 
-						objNode1 = (GmpNode) objMmpCurrMastergraph[objNodeA];
-						objNode2 = (GmpNode) objMmpCurrMastergraph[objNodeB];
+						objNode1 = (GmpNode) objGraph[objNodeA];
+						objNode2 = (GmpNode) objGraph[objNodeB];
 					}
 
 					lngResult = mobjCompareNodes(objNode1, objNode2);
