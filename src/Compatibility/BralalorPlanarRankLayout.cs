@@ -271,13 +271,13 @@ namespace i2.NuGraph.Layout.Compatibility
 		private void DoBlockEmbed(GmpGraph objGraph, GmpEdge objBaseEdge, out GmpEdge objOuterEdge, 
 			out GmpEdgeMap<BralalorAngleLabel> objAngleSpecs, out GmpEdgeList objNonPlanarEdges)
 		{
-			BralalorBlockEmbedder objHull = new BralalorBlockEmbedder();
-			objHull.SetCompareNodesFn(mobjCompareNodes, false);
-			objHull.DoBlockEmbedding(objGraph, objBaseEdge, this.BaseFlip);
+			BralalorBlockEmbedder objEmbedder = new BralalorBlockEmbedder();
+			objEmbedder.SetCompareNodesFn(mobjCompareNodes, false);
+			objEmbedder.DoBlockEmbedding(objGraph, objBaseEdge, this.BaseFlip);
 
-			objOuterEdge = objHull.OuterEdge;
-			objAngleSpecs = objHull.AngleSpecs;
-			objNonPlanarEdges = objHull.ExclusionEdges;
+			objOuterEdge = objEmbedder.OuterEdge;
+			objAngleSpecs = objEmbedder.AngleSpecs;
+			objNonPlanarEdges = objEmbedder.ExclusionEdges;
 		}
 
 		private GmpEdgeList DoPruneNonPlanarEdges(GmpGraph objGraph, GmpEdgeList objAllNonPlanarEdges)
@@ -289,7 +289,7 @@ namespace i2.NuGraph.Layout.Compatibility
 			{
 				GmpNode objNodeA = (GmpNode) objGraph[objEdgeAB.Source];
 				GmpEdge objEdgeCD = (GmpEdge) objGraph[objEdgeAB];
-				GmpEdge objPredOfAB = null;
+				GmpEdge objCollapsedEdge = null;
 
 				if (object.ReferenceEquals(objNodeA, objEdgeCD.Source))
 				{
@@ -297,17 +297,17 @@ namespace i2.NuGraph.Layout.Compatibility
 					objPrunedNonPlanarEdges.AddLast(objEdgeAB);
 
 					objGraph.HideEdge(objEdgeAB);
-					objPredOfAB = objAllNonPlanarEdges.Succ(objEdgeAB);
+					objCollapsedEdge = objAllNonPlanarEdges.Succ(objEdgeAB);
 
 					// Both the junction edge and its partner are consumed here, so the loop
 					// advances two entries per pass and the list is assumed to hold entries in
 					// pairs; an odd count would leave Succ returning null.
-					objEdgeAB = objAllNonPlanarEdges.Succ(objPredOfAB);
+					objEdgeAB = objAllNonPlanarEdges.Succ(objCollapsedEdge);
 				}
 				else
 				{
 					// reverse link edge -- forward link
-					objPredOfAB = objEdgeAB;
+					objCollapsedEdge = objEdgeAB;
 					objEdgeAB = objAllNonPlanarEdges.Succ(objEdgeAB);
 					objPrunedNonPlanarEdges.AddLast(objEdgeAB);
 
@@ -318,7 +318,7 @@ namespace i2.NuGraph.Layout.Compatibility
 				}
 
 				// delete the collapsed edge from graph
-				objGraph.DeleteEdge(objPredOfAB);
+				objGraph.DeleteEdge(objCollapsedEdge);
 			}
 			
 			return objPrunedNonPlanarEdges;
@@ -514,9 +514,9 @@ namespace i2.NuGraph.Layout.Compatibility
 				// Edges within one rank can form cycles among themselves; cycle removal picks
 				// which of them to reverse so the graph stays acyclic for IsAcyclic ranking.
 				BralalorGreedyCycleRemoval objCycleRemover = new BralalorGreedyCycleRemoval();
-				GmpEdgeList objBlockPathEdges = objCycleRemover.DoCycleRemoval(objACGraph);
+				GmpEdgeList objFeedbackEdges = objCycleRemover.DoCycleRemoval(objACGraph);
 
-				foreach (GmpEdge objACEdge in objBlockPathEdges)
+				foreach (GmpEdge objACEdge in objFeedbackEdges)
 				{
 					GmpEdge objEdge = (GmpEdge) objACGraph[objACEdge];
 					objBackwardEdges.AddLast(objEdge);
@@ -555,8 +555,7 @@ namespace i2.NuGraph.Layout.Compatibility
 				}
 			}
 
-			GmpNodeMap<int> objNodeRanks = objNodeRanking.DoRankAssignment(objGraph);
-			return objNodeRanks;
+			return objNodeRanking.DoRankAssignment(objGraph);
 		}
 
 		private void DoInitialOrderAssignment(GmpGraph objGraph, GmpEdge objEdgeST, GmpEdgeList objNonPlanarEdges, BralalorHierarchy objHierarchy)
