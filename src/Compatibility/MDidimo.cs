@@ -96,8 +96,8 @@ namespace i2.NuGraph.Layout.Compatibility
                         // corner costs more than a Flat one.
                         if (HasLabelSpec(objEdge, objLabelSpecs))
                         {
-                            BralalorAngleLabel objSpecSpec = objLabelSpecs[objEdge];
-                            switch (objSpecSpec)
+                            BralalorAngleLabel objLabelSpec = objLabelSpecs[objEdge];
+                            switch (objLabelSpec)
                             {
                                 case BralalorAngleLabel.Small:
                                     objEngine.SetArc(iArcCounter + 1, iTailId, iCounter, 0, 0, 0);
@@ -718,22 +718,22 @@ namespace i2.NuGraph.Layout.Compatibility
             GmpNodeMap<GmpEdgeList> objAboveTable,
             GmpNodeMap<GmpEdgeList> objBelowTable)
         {
-            GmpEdgeList objEdgeList1;
-            GmpEdgeList objEdgeList2;
+            GmpEdgeList objAboveList;
+            GmpEdgeList objBelowList;
             foreach (GmpNode objNode in objGraph.AllNodes)
             {
-                objEdgeList1 = objAboveTable[objNode];
-                objEdgeList2 = objBelowTable[objNode];
+                objAboveList = objAboveTable[objNode];
+                objBelowList = objBelowTable[objNode];
 
                 // means it is rooted at this vertex
-                if (objEdgeList2.Count == 0)
+                if (objBelowList.Count == 0)
                 {
-                    return objEdgeList1.First;
+                    return objAboveList.First;
                 }
                 // means it is terminal at this vertex
-                else if (objEdgeList1.Count == 0)
+                else if (objAboveList.Count == 0)
                 {
-                    return objEdgeList2.Last;
+                    return objBelowList.Last;
                 }
             }
             // This returns null when every node has edges both above and below.
@@ -742,8 +742,8 @@ namespace i2.NuGraph.Layout.Compatibility
 
         private static bool IsSourceSwitch(GmpEdge objEdge, GmpNodeMap<GmpEdgeList> objAboveTable)
         {
-            GmpEdgeList objList1 = objAboveTable[objEdge.Source];
-            if (objList1.Contains(objEdge) && objList1.Contains(objEdge.FaceCyclePred.Reversal))
+            GmpEdgeList objAboveList = objAboveTable[objEdge.Source];
+            if (objAboveList.Contains(objEdge) && objAboveList.Contains(objEdge.FaceCyclePred.Reversal))
             {
                 return true;
             }
@@ -752,8 +752,8 @@ namespace i2.NuGraph.Layout.Compatibility
 
         private static bool IsSinkSwitch(GmpEdge objEdge, GmpNodeMap<GmpEdgeList> objBelowTable)
         {
-            GmpEdgeList objList1 = objBelowTable[objEdge.Source];
-            if (objList1.Contains(objEdge) && objList1.Contains(objEdge.FaceCyclePred.Reversal))
+            GmpEdgeList objBelowList = objBelowTable[objEdge.Source];
+            if (objBelowList.Contains(objEdge) && objBelowList.Contains(objEdge.FaceCyclePred.Reversal))
             {
                 return true;
             }
@@ -768,8 +768,8 @@ namespace i2.NuGraph.Layout.Compatibility
             if (objAngleLabels.ContainsKey(objEdge) &&
                 (objAngleLabels[objEdge] == BralalorAngleLabel.Large))
             {
-                GmpEdgeList objList1 = objAboveTable[objEdge.Source];
-                if (objList1.Contains(objEdge) && objList1.Contains(objEdge.FaceCyclePred.Reversal))
+                GmpEdgeList objAboveList = objAboveTable[objEdge.Source];
+                if (objAboveList.Contains(objEdge) && objAboveList.Contains(objEdge.FaceCyclePred.Reversal))
                 {
                     return true;
                 }
@@ -783,8 +783,8 @@ namespace i2.NuGraph.Layout.Compatibility
             if (objAngleLabels.ContainsKey(objEdge) &&
                 (objAngleLabels[objEdge] == BralalorAngleLabel.Large))
             {
-                GmpEdgeList objList1 = objBelowTable[objEdge.Source];
-                if (objList1.Contains(objEdge) && objList1.Contains(objEdge.FaceCyclePred.Reversal))
+                GmpEdgeList objBelowList = objBelowTable[objEdge.Source];
+                if (objBelowList.Contains(objEdge) && objBelowList.Contains(objEdge.FaceCyclePred.Reversal))
                 {
                     return true;
                 }
