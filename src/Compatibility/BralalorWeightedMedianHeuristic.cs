@@ -149,9 +149,9 @@ namespace i2.NuGraph.Layout.Compatibility
                               int delta1 = lngPos[h] - lngPos[1];
                               int delta2 = lngPos[lngN] - lngPos[i];
                               double D = delta1 + delta2;
-                              double erg1 = delta2/D;
-                              double erg2 = delta1/D;
-                              res = erg1*lngPos[h] + erg2*lngPos[i];
+                              double lower_weight = delta2/D;
+                              double upper_weight = delta1/D;
+                              res = lower_weight*lngPos[h] + upper_weight*lngPos[i];
                           }
                       }
                       else
