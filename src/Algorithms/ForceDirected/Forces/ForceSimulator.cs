@@ -209,14 +209,14 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			Force force;
 			for ( int i = 0; i < this.mForces.Count; i++ )
 			{
-				force = (Force)this.mForces[i];
+				force = this.mForces[i];
 				force.Init();
 			}
 
 			ForceItem forceItem;
 			for ( int i = 0; i < this.mItems.Count; i++ )
 			{
-				forceItem = (ForceItem)this.mItems[i];
+				forceItem = this.mItems[i];
 
 				// Zero out the force vectors for each item.
 				//
@@ -228,7 +228,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			//
 			for ( int i = 0; i < this.mForces.Count; i++ )
 			{
-				force = (Force)this.mForces[i];
+				force = this.mForces[i];
 				for ( int j = 0; j < this.mItems.Count; j++ )
 				{
 					forceItem = this.mItems[j];
@@ -244,7 +244,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			Spring spring;
 			for ( int i = 0; i < this.mSprings.Count; i++ )
 			{
-				spring = (Spring)this.mSprings[i];
+				spring = this.mSprings[i];
 
 				// Calculate spring forces for item pair.
 				//
@@ -282,7 +282,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			ForceItem item;
 			for ( int i = 0; i < len; i++ )
 			{
-				item = (ForceItem)this.mItems[i];
+				item = this.mItems[i];
 					
 				// Filling the negative gradient.
 				//
@@ -330,7 +330,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			ForceItem item;
 			for ( int i = 0; i < len; i++ )
 			{
-				item = (ForceItem)this.mItems[i];
+				item = this.mItems[i];
 				for ( int n = 0; n < numDims; n++ )
 				{
 					// Alpha is the step length along direction; a negative alpha moves items
@@ -351,7 +351,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
 			ForceItem item;
 			for ( int i = 0; i < len; i++ )
 			{
-				item = (ForceItem)this.mItems[i];
+				item = this.mItems[i];
 				for ( int n = 0; n < numDims; n++ )
 				{
 					item.PreviousLocation[n] = item.Location[n];
