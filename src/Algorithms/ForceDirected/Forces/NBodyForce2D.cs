@@ -247,7 +247,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
         {
             double dx = n.com[0] - item.Location[0];
             double dy = n.com[1] - item.Location[1];
-            double r = (double)System.Math.Sqrt(dx * dx + dy * dy);
+            double r = System.Math.Sqrt(dx * dx + dy * dy);
             bool same_location = false;
 
             if (r == 0.0f)
@@ -255,7 +255,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
                 // if items are in the exact same place, add some noise
                 dx = (rand.NextDouble() - 0.5) / 50d;
                 dy = (rand.NextDouble() - 0.5) / 50d;
-                r = (double)System.Math.Sqrt(dx * dx + dy * dy);
+                r = System.Math.Sqrt(dx * dx + dy * dy);
                 same_location = true;
             }// end if
 
@@ -345,7 +345,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces
                 if (nodes.Count > 0)
                 {
                     int last = nodes.Count - 1;
-                    qtn = (QuadTreeNode)nodes[last];
+                    qtn = nodes[last];
                     nodes.RemoveAt(last);
                 }
                 else
