@@ -83,11 +83,11 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces {
             // iterations it averages only the values recorded so far, so the divisor is never
             // zero.
             int start = Math.Max(0, arrayCount - mSmoothCount);
-            double temp = 0;
+            double sum = 0;
             for (int i = start; i < arrayCount; i++) {
-                temp += mResidualArray[i];
+                sum += mResidualArray[i];
             }
-            double smoothedResidual = temp / (arrayCount - start);
+            double smoothedResidual = sum / (arrayCount - start);
             mSmoothedResiduals.Add(smoothedResidual);
         }
 
@@ -102,11 +102,11 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected.Forces {
 
             int arrayCount = mDisplacementArray.Count;
             int start = Math.Max(0, arrayCount - mSmoothCount);
-            double temp = 0;
+            double sum = 0;
             for (int i = start; i < arrayCount; i++) {
-                temp += mDisplacementArray[i];
+                sum += mDisplacementArray[i];
             }
-            double smoothedDisplacement = temp / (arrayCount - start);
+            double smoothedDisplacement = sum / (arrayCount - start);
             mSmoothedDisplacements.Add(smoothedDisplacement);
         }
 
