@@ -491,8 +491,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 				string gid2            = this.mVertexGroups[e.Vertex2];
 				// Two null group ids compare equal, so vertices without a group name are treated
 				// as one group.
-				bool result            = String.Equals( gid1, gid2, StringComparison.InvariantCulture );
-				return result;
+				return String.Equals( gid1, gid2, StringComparison.InvariantCulture );
 			}
 
 			/// <summary>
@@ -639,13 +638,10 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 				List<ForceItem> items  = this.mForceSimulator.Items;
 				int numDims            = item1.Dimensions;
 				double[] deltaP        = new double[numDims];
-				ForceItem item2;
 				// Each pair is visited once: the simulator polls every item, and this loop only
 				// pairs it with items listed earlier, applying the force to both.
-				foreach ( ForceItem item in items )
+				foreach ( ForceItem item2 in items )
 				{
-					item2 = item;
-
 					// We have arrived at the first item.
 					//
 					if ( item2 == item1 ) break;
