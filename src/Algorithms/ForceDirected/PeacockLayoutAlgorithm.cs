@@ -60,7 +60,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
         }
 
         public PeacockLayoutAlgorithm(TGraph g,Layout<TVertex,TEdge> layout)
-            : this((IComputationComponent)null,g,layout)
+            : this(null,g,layout)
         {
         }
 
@@ -374,7 +374,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                     alignment.FixedVertex = fixedVertex;
                 }
 
-                ((ComputationBase)alignment).Compute();
+                alignment.Compute();
                 if (cancelManager.IsCanceling)
                 {
                     return;
