@@ -1228,7 +1228,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 mobjLeafClumps.Sort(lngFirstIndex,lngClumpsRemaining,new ClumpComparer(lngSortCoord));
 
                 Clump objNewClump;
-                int lngUnion;
+                int lngNextSortCoord;
                 int lngMiddleIndex;
                 if (lngClumpsRemaining == 1)
                 {
@@ -1248,14 +1248,14 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                     else
                     {
                         // combine some clumps.
-                        lngUnion = ((lngSortCoord + 1) % 2);
+                        lngNextSortCoord = ((lngSortCoord + 1) % 2);
                         // The middle index rounds down, so the left half takes the extra clump
                         // when the count is odd.
                         lngMiddleIndex = ((lngFirstIndex + lngLastIndex) / 2);
 
                         // Recursion.
-                        Clump objLeftClump = BuildClumpTree(lngFirstIndex,lngMiddleIndex,lngClumpLevel + 1,lngUnion);
-                        Clump objRightClump = BuildClumpTree(lngMiddleIndex + 1,lngLastIndex,lngClumpLevel + 1,lngUnion);
+                        Clump objLeftClump = BuildClumpTree(lngFirstIndex,lngMiddleIndex,lngClumpLevel + 1,lngNextSortCoord);
+                        Clump objRightClump = BuildClumpTree(lngMiddleIndex + 1,lngLastIndex,lngClumpLevel + 1,lngNextSortCoord);
                         mlngClumpCount++;
                         objNewClump = new Clump(objLeftClump,objRightClump,mlngClumpCount);
                     }
@@ -1730,8 +1730,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
 				double[] vecDispRoot = {highestNode.Position[0] - parentNode.Position[0],highestNode.Position[1] - parentNode.Position[1]};
 
 				// This node will be collected if its nearest neighbour is closer than the parent.
-				double distGrandparent = Utilities.VecNorm(vecDispRoot);
-				if (highestNode.NearDistSquared < distGrandparent)
+				double distParentSquared = Utilities.VecNorm(vecDispRoot);
+				if (highestNode.NearDistSquared < distParentSquared)
 				{
                     // Traverse up the tree via the will-be new parent's children (along with the child to collect).
 					Clump father_new = nearestNode.UpClump;
@@ -2654,9 +2654,9 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 // With w equal to h, each ratio is about 0.7071 and each log term is about 1.7627.
                 // The sum is then divided by 2*pi, giving a radius of about 0.561 times the side:
                 // 56.1 for a 100 by 100 node.
-                double angle = Math.Sqrt(w*w + h*h) + 1e-9;
-                double h_r = h/angle;
-                double w_r = w/angle;
+                double diagonal = Math.Sqrt(w*w + h*h) + 1e-9;
+                double h_r = h/diagonal;
+                double w_r = w/diagonal;
 
                 // Based on Harel-Koren's Graph Drawing by Stress Majorization 
                 double radius = (w*Math.Log((1+h_r)/(1-h_r)) + h*Math.Log((1+w_r)/(1-w_r)))/6.28318531;
@@ -4256,7 +4256,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                     ForceItem item = Simulator.ForceItem(i);
                     // This is the time step divided by mass, a multiplier that turns force into a
                     // change of velocity.
-                    double massDivTimeStep = mTimeStep / item.Mass;
+                    double timeStepDivMass = mTimeStep / item.Mass;
                     double[,] tempArray1 = GetRungeKuttaTemp1(i);
                     double[,] tempArray2 = GetRungeKuttaTemp2(i);
 
@@ -4270,7 +4270,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                         tempArray1[0,d] = mTimeStep * item.Velocity[d];
 
                         // Store the velocity.
-                        tempArray2[0,d] = massDivTimeStep * item.Force[d];
+                        tempArray2[0,d] = timeStepDivMass * item.Force[d];
 
                         // Move onto the next part of the velocity performing the RK1 part.
                         item.Position[d] = currentPos + 0.5 * tempArray1[0,d];
@@ -4281,7 +4281,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 for (int i=0;i < N;i++)
                 {
                     ForceItem item = Simulator.ForceItem(i);
-                    double massDivTimeStep = mTimeStep / item.Mass;
+                    double timeStepDivMass = mTimeStep / item.Mass;
                     double[,] tempArray1 = GetRungeKuttaTemp1(i);
                     double[,] tempArray2 = GetRungeKuttaTemp2(i);
 
@@ -4298,7 +4298,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                         tempArray1[1,d] = mTimeStep * vel1[d];
 
                         // Store the velocity.
-                        tempArray2[1,d] = massDivTimeStep * item.Force[d];
+                        tempArray2[1,d] = timeStepDivMass * item.Force[d];
 
                         // Move onto the next part of the velocity performing the RK2 part.
                         item.Position[d] = item.PreviousPosition[d] + 0.5 * tempArray1[1,d];
@@ -4309,7 +4309,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 for (int i=0;i < N;i++)
                 {
                     ForceItem item = Simulator.ForceItem(i);
-                    double massDivTimeStep = mTimeStep / item.Mass;
+                    double timeStepDivMass = mTimeStep / item.Mass;
                     double[,] tempArray1 = GetRungeKuttaTemp1(i);
                     double[,] tempArray2 = GetRungeKuttaTemp2(i);
                     for (int d=0;d < D;d++)
@@ -4325,7 +4325,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                         tempArray1[2,d] = mTimeStep * vel1[d];
 
                         // Store the velocity.
-                        tempArray2[2,d] = massDivTimeStep * item.Force[d];
+                        tempArray2[2,d] = timeStepDivMass * item.Force[d];
 
                         // Move onto the next part of the velocity performing the RK3 part.
                         item.Position[d] = item.PreviousPosition[d] + 0.5 * tempArray1[2,d];
@@ -4336,7 +4336,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 for (int i=0;i < N;i++)
                 {
                     ForceItem item = Simulator.ForceItem(i);
-                    double massDivTimeStep = mTimeStep / item.Mass;
+                    double timeStepDivMass = mTimeStep / item.Mass;
                     double[,] tempArray1 = GetRungeKuttaTemp1(i);
                     double[,] tempArray2 = GetRungeKuttaTemp2(i);
                     double[] oldPos = item.PreviousPosition;
@@ -4354,7 +4354,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                         tempArray1[3,d] = mTimeStep * vel1[d];
 
                         // Store the velocity.
-                        tempArray2[3,d] = massDivTimeStep * item.Force[d];
+                        tempArray2[3,d] = timeStepDivMass * item.Force[d];
 
                         // Update the node's position based on an average.
                         item.Position[d] = oldPos[d] +
