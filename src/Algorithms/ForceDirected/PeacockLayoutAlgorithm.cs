@@ -3460,8 +3460,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
 
             // Stability versus speed (cosine of 22.5 degrees).
             private readonly double				CRITICAL_VALUE = Math.Cos(0.39269908175);
-			private const double 			    PI = 3.1415926535897932384626433832795;
-			private const double	            TWO_PI = 2*3.1415926535897932384626433832795;	// 2 times PI.
+			private const double 			    PI = Math.PI;
+			private const double	            TWO_PI = 2*Math.PI;	// 2 times PI.
 
             // Property.
             public double TargetLength
@@ -3705,7 +3705,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
             // Minimum stability versus speed difference (cosine of 22.5 degrees).
             private readonly double             CRITICAL_VALUE = Math.Cos(0.39269908175);
 
-            private const double                PI = 3.1415926535897932384626433832795;
+            private const double                PI = Math.PI;
 			private const double                TWO_PI = 2 * Math.PI;
 
             // Properties.
