@@ -272,7 +272,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
 
             // The conjugate gradient solver uses accuracy 0.5 as its line-search cosine limit and
             // 0.2 as its restart threshold.
-            CGSolver solver = new CGSolver(fsim,0.5,0.2,mMaxIterations);
+            CGSolver solver = new CGSolver(fsim,CGSolver.DefaultAccuracy,CGSolver.DefaultRestartThreshold,mMaxIterations);
             while (!solver.Converged)
             {
                 solver.ImproveSolution();
@@ -305,7 +305,7 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
             fsim.RepulsionType = RepulsionType.Hybrid;
 
             // This final pass is capped at 50 iterations.
-            CGSolver solver = new CGSolver(fsim,0.5,0.2,50);
+            CGSolver solver = new CGSolver(fsim,CGSolver.DefaultAccuracy,CGSolver.DefaultRestartThreshold,50);
             while (!solver.Converged)
             {
                 solver.ImproveSolution();
