@@ -2945,8 +2945,6 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected {
                 // then moves the full mStepSize.
                 mPreviousStepSize = 0.0;
 
-                int N = ForceItemCount;
-                
                 double fdiv = L2Norm(mDescentDirection);
                 // A descent direction shorter than 1e-4 counts as no movement, and 0 is reported
                 // as the residual.
