@@ -239,25 +239,25 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         if (!mAxialAlignment) { return; }
         //
         TVertex vfix = default(TVertex);
-        // The counting stops at two. After the loop, nummlr tells apart zero, exactly one, or more
+        // The counting stops at two. After the loop, numFixed tells apart zero, exactly one, or more
         // than one pinned vertex.
-        int nummlr = 0;
+        int numFixed = 0;
         TGraph vg = VisitedGraph;
         foreach (TVertex v in vg.Vertices) {
             if (GetFixedVertex(v)) {
                 vfix = v;
-                nummlr++;
-                if (nummlr > 1) { break; }
+                numFixed++;
+                if (numFixed > 1) { break; }
             }
         }
         // Alignment is skipped when two or more vertices are pinned, because moving the graph
         // could not keep them all in place; with one pin, that vertex becomes the alignment's
         // anchor.
-        if (nummlr < 2) {
+        if (numFixed < 2) {
             AxialAlignmentLayoutAlgorithm<TGraph, TVertex, TEdge> alg;
             alg = new AxialAlignmentLayoutAlgorithm<TGraph, TVertex, TEdge>(VisitedGraph,
                 Layout);
-            if (nummlr == 1) {
+            if (numFixed == 1) {
                 alg.FixedVertex = vfix;
             }
             alg.Compute();
@@ -524,23 +524,23 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             }
 
             //
-            int num = item1.Dimensions;
-            double[] f12 = new double[num];
+            int numDims = item1.Dimensions;
+            double[] deltaP = new double[numDims];
             foreach (ForceItem item2 in mForceSimulator.Items) {
                 // The loop stops at item1 itself, so each pair is handled once, by the later item
                 // of the two. Both sides are then updated with opposite signs.
                 if (item2 == item1) { break; }
-                for (int i = 0; i < num; i++) {
-                    f12[i] = item2.Location[i] - item1.Location[i];
+                for (int i = 0; i < numDims; i++) {
+                    deltaP[i] = item2.Location[i] - item1.Location[i];
                 }
                 //
-                double d = ForceUtilities.VecLen(f12);
+                double d = ForceUtilities.VecLen(deltaP);
                 //
                 if (d == 0) {
-                    for (int i = 0; i < num; i++) {
-                        f12[i] = mForceSimulator.RandomDisplacement(0.01);
+                    for (int i = 0; i < numDims; i++) {
+                        deltaP[i] = mForceSimulator.RandomDisplacement(0.01);
                     }
-                    d = ForceUtilities.VecLen(f12);
+                    d = ForceUtilities.VecLen(deltaP);
                 }
                 //
                 double delta = 0;
@@ -560,9 +560,9 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
                 factor = Math.Min(factor, mForceSimulator.ForceCap / d);
                 double squareMultFactor1 = factor * item2.Mass;
                 double squareMultFactor2 = factor * item1.Mass;
-                for (int i = 0; i < num; i++) {
-                    item1.Force[i] -= squareMultFactor1 * f12[i];
-                    item2.Force[i] += squareMultFactor2 * f12[i];
+                for (int i = 0; i < numDims; i++) {
+                    item1.Force[i] -= squareMultFactor1 * deltaP[i];
+                    item2.Force[i] += squareMultFactor2 * deltaP[i];
                 }
             }
         }
@@ -570,13 +570,13 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         private void PairwiseRepulsion2D(ForceItem item,
             NBodyForce2D.QuadTreeNode cell)
         {
-            double d = cell.com[0] - item.Location[0];
-            double d2 = cell.com[1] - item.Location[1];
-            double d3 = Math.Sqrt(d*d + d2*d2);
-            if (d3 == 0) {
-                d = mForceSimulator.RandomDisplacement(0.01);
-                d2 = mForceSimulator.RandomDisplacement(0.01);
-                d3 = Math.Sqrt(d*d + d2*d2);
+            double dx = cell.com[0] - item.Location[0];
+            double dy = cell.com[1] - item.Location[1];
+            double dist = Math.Sqrt(dx*dx + dy*dy);
+            if (dist == 0) {
+                dx = mForceSimulator.RandomDisplacement(0.01);
+                dy = mForceSimulator.RandomDisplacement(0.01);
+                dist = Math.Sqrt(dx*dx + dy*dy);
             }
             //
             double delta = 0;
@@ -594,15 +594,15 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
                     mForceSimulator.GetCellRadius(cell, item.Location);
             }
             double len = TargetLength + delta;
-            double factor = len / d3;
-            double squareFactor = (d3 < len) ?
+            double factor = len / dist;
+            double squareFactor = (dist < len) ?
                 (factor * factor) : (factor * factor * factor);
-            squareFactor = Math.Min(squareFactor, mForceSimulator.ForceCap / d3);
+            squareFactor = Math.Min(squareFactor, mForceSimulator.ForceCap / dist);
             // Only the item receives a force here: the cell stands for many nodes, and each of
             // them gets its own share when it is visited.
             double squareMultFactor1 = squareFactor * cell.mass;
-            item.Force[0] -= squareMultFactor1 * d;
-            item.Force[1] -= squareMultFactor1 * d2;
+            item.Force[0] -= squareMultFactor1 * dx;
+            item.Force[1] -= squareMultFactor1 * dy;
         }
     }
     
