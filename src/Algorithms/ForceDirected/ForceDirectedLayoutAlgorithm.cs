@@ -389,8 +389,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             foreach(TEdge e in mVisitedGraph.Edges) {
                 // Both ends must be vertices of the graph; an edge whose endpoint was not
                 // enumerated above makes this lookup throw.
-                ForceItem i1 = (ForceItem)mVertexItems[e.Vertex1];
-                ForceItem i2 = (ForceItem)mVertexItems[e.Vertex2];
+                ForceItem i1 = mVertexItems[e.Vertex1];
+                ForceItem i2 = mVertexItems[e.Vertex2];
                 XSpringAttraction s = new XSpringAttraction(this, i1, i2);
                 AddSpring(s);
                 //
