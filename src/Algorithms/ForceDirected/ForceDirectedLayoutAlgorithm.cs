@@ -311,9 +311,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             }
             double len = TargetLength;
             double vecDist = ForceUtilities.VecDist(item1.Location, item2.Location);
-            double factor = (mForceSimulator.ForceMode == XForceMode.Phase1) ?
+            return (mForceSimulator.ForceMode == XForceMode.Phase1) ?
                 vecDist/(len + delta) : (vecDist - delta)/len;
-            return factor;
         }
     }
     
@@ -414,26 +413,23 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         
         public double GetItemRadius(ForceItem item, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(item.Location, item.Size, coords) :
                 ForceUtilities.EllipsoidalRadius(item.Location, item.Size, coords);
-            return rd;
         }
 
         public double GetCellRadius(NBodyForce.Cell cell, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(cell.com, cell.size, coords) :
                 ForceUtilities.EllipsoidalRadius(cell.com, cell.size, coords);
-            return rd;
         }
 
         public double GetCellRadius(NBodyForce2D.QuadTreeNode cell, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(cell.com, cell.size, coords) :
                 ForceUtilities.EllipsoidalRadius(cell.com, cell.size, coords);
-            return rd;
         }
     }
 
@@ -707,8 +703,7 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             if (dist < 0.01) { dist = 0.01; }
             // The push is zero at and beyond len. Inside it grows as the point gets closer. For
             // example, with len 100 and dist 50 it is 100.
-            double fac = (dist >= len) ? 0 : len*(len / dist - 1);
-            return fac;
+            return (dist >= len) ? 0 : len*(len / dist - 1);
         }
     }
     
