@@ -955,15 +955,15 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 					// Climbs from the vertex's leaf to the root. At each level it visits every
 					// sibling of the branch it came from, so each other vertex is reached through
 					// exactly one cell.
-					for (QuadCell right = leaf; right.ParentCell != null; right = right.ParentCell)
+					for (QuadCell cell = leaf; cell.ParentCell != null; cell = cell.ParentCell)
 					{
-						QuadCell left = right.ParentCell;
+						QuadCell parent = cell.ParentCell;
 						// 2^d children per cell, which is 8 in three dimensions.
 						int N = Utils.Power(2, d);
 						for (int j = 0; j < N; j++)
 						{
-							QuadCell q = left.mSubTrees[j];
-							if (right != q)
+							QuadCell q = parent.mSubTrees[j];
+							if (cell != q)
 							{
 								ComputeQTRepulsion(vertex, q, negativeGradient);
 							}
@@ -1005,8 +1005,8 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 				if (cell.LeafVertex == null && (!WellSeparated(leafVertex, cell)))
 				{
 					// descend into children subtrees (if any)
-					int num = Utils.Power(2, d);
-					for (int i = 0; i < num; i++)
+					int nSubTrees = Utils.Power(2, d);
+					for (int i = 0; i < nSubTrees; i++)
 					{
 						ComputeQTRepulsion(leafVertex, cell.mSubTrees[i], negativeGradient);
 					}
@@ -1637,11 +1637,11 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 		{
 			#region Constructor
 
-			public ConjugateGradientsSolver(ForceModel forceModel, double accuracy, double rt)
+			public ConjugateGradientsSolver(ForceModel forceModel, double maxCos, double restartThreshold)
 			{
      		  this.forceModel = forceModel;
-				this.maxCos = accuracy;
-				this.restartThreshold = rt;
+				this.maxCos = maxCos;
+				this.restartThreshold = restartThreshold;
 			}
 
 			#endregion Constructor
@@ -1696,11 +1696,11 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 					return;
 				}
 
-				double gNorm = DotProduct(negativeGradient, penaltyVector) / (gradientNorm * penaltyNorm);
+				double cos = DotProduct(negativeGradient, penaltyVector) / (gradientNorm * penaltyNorm);
 				// The factor depends on the cosine between the gradient and the penalty. When they
 				// point the same way it stays near 1e-8; when they oppose it grows. For example, a
 				// cosine of -0.5 gives 0.5 times max(1, |g|/|p|).
-				penaltyFactor = Math.Max(1E-8, 1.0E-8 - gNorm) * Math.Max(1.0, gradientNorm / penaltyNorm);
+				penaltyFactor = Math.Max(1E-8, 1.0E-8 - cos) * Math.Max(1.0, gradientNorm / penaltyNorm);
 			}
 
 			/// <summary>
