@@ -1465,26 +1465,22 @@ namespace i2.NuGraph.Layout.Algorithms.ForceDirected
 			// get distance of two vertices
 			public static double GetDistance(TunkelangVertex v1, TunkelangVertex v2)
 			{
-				double d = Math.Sqrt(Utils.GetDistanceSquared(v1, v2));
-				return d;
+				return Math.Sqrt(Utils.GetDistanceSquared(v1, v2));
 			}
 
 			public static double GetDistanceSquared(TunkelangVertex v1, TunkelangVertex v2)
 			{
-				double d2 = Utils.GetDistanceSquared(v1.Dimensions, v1.Center, v2.Center);
-				return d2;
+				return Utils.GetDistanceSquared(v1.Dimensions, v1.Center, v2.Center);
 			}
 
 			public static double GetDistance(TunkelangVertex v, QuadCell c)
 			{
-				double d = Math.Sqrt(Utils.GetDistanceSquared(v, c));
-				return d;
+				return Math.Sqrt(Utils.GetDistanceSquared(v, c));
 			}
 
 			public static double GetDistanceSquared(TunkelangVertex v, QuadCell c)
 			{
-				double d = Utils.GetDistanceSquared(v.Dimensions, v.Center, c.WeightedCenter);
-				return d;
+				return Utils.GetDistanceSquared(v.Dimensions, v.Center, c.WeightedCenter);
 			}
 
 			private static double GetDistanceSquared(int d, double[] p1, double[] p2)
