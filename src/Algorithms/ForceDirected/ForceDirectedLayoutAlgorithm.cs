@@ -239,25 +239,25 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         if (!mAxialAlignment) { return; }
         //
         TVertex vfix = default(TVertex);
-        // The counting stops at two. After the loop, nummlr tells apart zero, exactly one, or more
+        // The counting stops at two. After the loop, numFixed tells apart zero, exactly one, or more
         // than one pinned vertex.
-        int nummlr = 0;
+        int numFixed = 0;
         TGraph vg = VisitedGraph;
         foreach (TVertex v in vg.Vertices) {
             if (GetFixedVertex(v)) {
                 vfix = v;
-                nummlr++;
-                if (nummlr > 1) { break; }
+                numFixed++;
+                if (numFixed > 1) { break; }
             }
         }
         // Alignment is skipped when two or more vertices are pinned, because moving the graph
         // could not keep them all in place; with one pin, that vertex becomes the alignment's
         // anchor.
-        if (nummlr < 2) {
+        if (numFixed < 2) {
             AxialAlignmentLayoutAlgorithm<TGraph, TVertex, TEdge> alg;
             alg = new AxialAlignmentLayoutAlgorithm<TGraph, TVertex, TEdge>(VisitedGraph,
                 Layout);
-            if (nummlr == 1) {
+            if (numFixed == 1) {
                 alg.FixedVertex = vfix;
             }
             alg.Compute();
@@ -311,9 +311,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             }
             double len = TargetLength;
             double vecDist = ForceUtilities.VecDist(item1.Location, item2.Location);
-            double factor = (mForceSimulator.ForceMode == XForceMode.Phase1) ?
+            return (mForceSimulator.ForceMode == XForceMode.Phase1) ?
                 vecDist/(len + delta) : (vecDist - delta)/len;
-            return factor;
         }
     }
     
@@ -389,8 +388,8 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             foreach(TEdge e in mVisitedGraph.Edges) {
                 // Both ends must be vertices of the graph; an edge whose endpoint was not
                 // enumerated above makes this lookup throw.
-                ForceItem i1 = (ForceItem)mVertexItems[e.Vertex1];
-                ForceItem i2 = (ForceItem)mVertexItems[e.Vertex2];
+                ForceItem i1 = mVertexItems[e.Vertex1];
+                ForceItem i2 = mVertexItems[e.Vertex2];
                 XSpringAttraction s = new XSpringAttraction(this, i1, i2);
                 AddSpring(s);
                 //
@@ -414,26 +413,23 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         
         public double GetItemRadius(ForceItem item, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(item.Location, item.Size, coords) :
                 ForceUtilities.EllipsoidalRadius(item.Location, item.Size, coords);
-            return rd;
         }
 
         public double GetCellRadius(NBodyForce.Cell cell, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(cell.com, cell.size, coords) :
                 ForceUtilities.EllipsoidalRadius(cell.com, cell.size, coords);
-            return rd;
         }
 
         public double GetCellRadius(NBodyForce2D.QuadTreeNode cell, double[] coords)
         {
-            double rd = (mBoundaryType == XBoundaryType.Rectangular) ?
+            return (mBoundaryType == XBoundaryType.Rectangular) ?
                 ForceUtilities.RectangularRadius(cell.com, cell.size, coords) :
                 ForceUtilities.EllipsoidalRadius(cell.com, cell.size, coords);
-            return rd;
         }
     }
 
@@ -524,23 +520,23 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             }
 
             //
-            int num = item1.Dimensions;
-            double[] f12 = new double[num];
+            int numDims = item1.Dimensions;
+            double[] deltaP = new double[numDims];
             foreach (ForceItem item2 in mForceSimulator.Items) {
                 // The loop stops at item1 itself, so each pair is handled once, by the later item
                 // of the two. Both sides are then updated with opposite signs.
                 if (item2 == item1) { break; }
-                for (int i = 0; i < num; i++) {
-                    f12[i] = item2.Location[i] - item1.Location[i];
+                for (int i = 0; i < numDims; i++) {
+                    deltaP[i] = item2.Location[i] - item1.Location[i];
                 }
                 //
-                double d = ForceUtilities.VecLen(f12);
+                double d = ForceUtilities.VecLen(deltaP);
                 //
                 if (d == 0) {
-                    for (int i = 0; i < num; i++) {
-                        f12[i] = mForceSimulator.RandomDisplacement(0.01);
+                    for (int i = 0; i < numDims; i++) {
+                        deltaP[i] = mForceSimulator.RandomDisplacement(0.01);
                     }
-                    d = ForceUtilities.VecLen(f12);
+                    d = ForceUtilities.VecLen(deltaP);
                 }
                 //
                 double delta = 0;
@@ -560,9 +556,9 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
                 factor = Math.Min(factor, mForceSimulator.ForceCap / d);
                 double squareMultFactor1 = factor * item2.Mass;
                 double squareMultFactor2 = factor * item1.Mass;
-                for (int i = 0; i < num; i++) {
-                    item1.Force[i] -= squareMultFactor1 * f12[i];
-                    item2.Force[i] += squareMultFactor2 * f12[i];
+                for (int i = 0; i < numDims; i++) {
+                    item1.Force[i] -= squareMultFactor1 * deltaP[i];
+                    item2.Force[i] += squareMultFactor2 * deltaP[i];
                 }
             }
         }
@@ -570,13 +566,13 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
         private void PairwiseRepulsion2D(ForceItem item,
             NBodyForce2D.QuadTreeNode cell)
         {
-            double d = cell.com[0] - item.Location[0];
-            double d2 = cell.com[1] - item.Location[1];
-            double d3 = Math.Sqrt(d*d + d2*d2);
-            if (d3 == 0) {
-                d = mForceSimulator.RandomDisplacement(0.01);
-                d2 = mForceSimulator.RandomDisplacement(0.01);
-                d3 = Math.Sqrt(d*d + d2*d2);
+            double dx = cell.com[0] - item.Location[0];
+            double dy = cell.com[1] - item.Location[1];
+            double dist = Math.Sqrt(dx*dx + dy*dy);
+            if (dist == 0) {
+                dx = mForceSimulator.RandomDisplacement(0.01);
+                dy = mForceSimulator.RandomDisplacement(0.01);
+                dist = Math.Sqrt(dx*dx + dy*dy);
             }
             //
             double delta = 0;
@@ -594,15 +590,15 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
                     mForceSimulator.GetCellRadius(cell, item.Location);
             }
             double len = TargetLength + delta;
-            double factor = len / d3;
-            double squareFactor = (d3 < len) ?
+            double factor = len / dist;
+            double squareFactor = (dist < len) ?
                 (factor * factor) : (factor * factor * factor);
-            squareFactor = Math.Min(squareFactor, mForceSimulator.ForceCap / d3);
+            squareFactor = Math.Min(squareFactor, mForceSimulator.ForceCap / dist);
             // Only the item receives a force here: the cell stands for many nodes, and each of
             // them gets its own share when it is visited.
             double squareMultFactor1 = squareFactor * cell.mass;
-            item.Force[0] -= squareMultFactor1 * d;
-            item.Force[1] -= squareMultFactor1 * d2;
+            item.Force[0] -= squareMultFactor1 * dx;
+            item.Force[1] -= squareMultFactor1 * dy;
         }
     }
     
@@ -707,8 +703,7 @@ public sealed class ForceDirectedLayoutAlgorithm<TGraph, TVertex, TEdge>
             if (dist < 0.01) { dist = 0.01; }
             // The push is zero at and beyond len. Inside it grows as the point gets closer. For
             // example, with len 100 and dist 50 it is 100.
-            double fac = (dist >= len) ? 0 : len*(len / dist - 1);
-            return fac;
+            return (dist >= len) ? 0 : len*(len / dist - 1);
         }
     }
     
