@@ -25,7 +25,7 @@ namespace i2.NuGraph.Layout.Algorithms.Miscellaneous
     {
         #region Constants
 
-        const double PI = 3.1415926535897931;
+        const double PI = Math.PI;
         const double DEGREES_TO_RADIANS = PI / 180;
 
         #endregion
