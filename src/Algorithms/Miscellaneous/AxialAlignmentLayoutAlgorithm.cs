@@ -133,14 +133,14 @@ namespace i2.NuGraph.Layout.Algorithms.Miscellaneous
             ICancelManager cancelMgr = this.Services.CancelManager;
 
             // compute the center of the layout
-            Point dblCentre = ComputeCenter();
+            Point centre = ComputeCenter();
 
             if (cancelMgr.IsCanceling)
                 return;
 
             // compute the bounding box and radius for each axis
             double[] dblWidth, dblHeight, dblRadius;
-            ComputeBoundingBoxes(dblCentre, out dblWidth, out dblHeight, out dblRadius);
+            ComputeBoundingBoxes(centre, out dblWidth, out dblHeight, out dblRadius);
 
             if (cancelMgr.IsCanceling)
                 return;
@@ -168,17 +168,17 @@ namespace i2.NuGraph.Layout.Algorithms.Miscellaneous
                 return;
 
             // align the layout about the chosen axis
-            AlignLayout(dblTheta, dblCentre);
+            AlignLayout(dblTheta, centre);
         }
 
         /// <summary>
         /// Computes the bounding boxes of the layout.
         /// </summary>
-        /// <param name="dblCentre">The center point of the layout.</param>
+        /// <param name="centre">The center point of the layout.</param>
         /// <param name="dblWidth">The computed bounding box width.</param>
         /// <param name="dblHeight">The computed bounding box height.</param>
         /// <param name="dblRadius">The computed bounding radius.</param>
-        void ComputeBoundingBoxes(Point dblCentre, out double[] dblWidth,
+        void ComputeBoundingBoxes(Point centre, out double[] dblWidth,
             out double[] dblHeight, out double[] dblRadius)
         {
             // The 90 entries cover rotations of 0 to 89 degrees in one-degree steps. A rectangle
@@ -209,8 +209,8 @@ namespace i2.NuGraph.Layout.Algorithms.Miscellaneous
                 // track the bounding box extents
                 foreach (TVertex v1 in this.VisitedGraph.Vertices)
                 {
-                    x = this.GetX(v1) - dblCentre.X;
-                    y = this.GetY(v1) - dblCentre.Y;
+                    x = this.GetX(v1) - centre.X;
+                    y = this.GetY(v1) - centre.Y;
 
                     // This rotates the offset by i degrees. At i = 0, u equals x and v equals y.
                     u = x * c + y * s;
