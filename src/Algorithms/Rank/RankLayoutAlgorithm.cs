@@ -86,12 +86,12 @@ namespace i2.NuGraph.Layout.Algorithms.Rank
 		/// </summary>
 		protected override void InternalCompute()
 		{
-			GmpGraph uniGraph;
-			BralalorLayout uniLayout;
+			GmpGraph graph;
+			BralalorLayout layout;
 
-			BuildGmpGraph(out uniGraph, out uniLayout);
+			BuildGmpGraph(out graph, out layout);
 
-			new BralalorRankLayout(uniGraph, uniLayout)
+			new BralalorRankLayout(graph, layout)
 			{
 				LayerSeparation = this.LayerSeparation,
 				NodeSeparation = this.VertexSeparation,
