@@ -88,7 +88,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
                 shift = 0;		    			// pos-shift for subtree (2nd pass)
                 change = 0;					// pos-change for subtree (2nd pass)
                 ancestor = v; 		// temporary
-                thread = default(TVertex);;				// temporary (part of contour)
+                thread = default(TVertex);				// temporary (part of contour)
                 number = 0;					// number of node from left
             }
         }
@@ -134,9 +134,9 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
                     first = default(TVertex);
                     last = default(TVertex);
                     prev = default(TVertex);
-                    foreach (TEdge inEdgeNext in mVisitedGraph.OutEdges(vNext))
+                    foreach (TEdge outEdgeNext in mVisitedGraph.OutEdges(vNext))
                     {
-                        other = GraphUtilities.Opposite(inEdgeNext, vNext);
+                        other = GraphUtilities.Opposite(outEdgeNext, vNext);
                         mParent[other] = vNext;
                         if (prev == null)
                         {
@@ -240,8 +240,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
             // Tree links reflect the graph as it is now. Vertices added later have no entries, and
             // lookups for them throw KeyNotFoundException.
             mVertexParams = new Dictionary<TVertex, Params>();
-            TGraph g = base.VisitedGraph;
-            foreach (TVertex v in g.Vertices)
+            foreach (TVertex v in base.VisitedGraph.Vertices)
             {
                 mVertexParams.Add(v, new Params(v));
             }
@@ -389,12 +388,12 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
             }
         }
 
-        void FirstWalk(TVertex n, int num, int depth)
+        void FirstWalk(TVertex n, int number, int depth)
         {
             Params np = GetParams(n);
             // number is the child's index among its siblings, and MoveSubtree divides shifts by
             // differences of it.
-            np.number = num;
+            np.number = number;
             UpdateDepths(depth, n);
 
             if (mTreeGraph.IsLeaf(n))
