@@ -298,7 +298,7 @@ namespace i2.NuGraph.Layout.Algorithms.Tree
                     if( v.Equals(mRootVertex) )      return default(TEdge);
                     return mParentEdge[v];  
                 }
-                public int                                      ChildCount              (TVertex v)  { var list = mChildEdges[v];  return list.Count; }
+                public int                                      ChildCount              (TVertex v)  { return mChildEdges[v].Count; }
                 public IEnumerable<TEdge>                       ChildEdges              (TVertex v)  { return mChildEdges[v]; }
                 public IEnumerable<TVertex>                     ChildVertices           (TVertex v)  { foreach (var e in mChildEdges[v]) yield return e.GetOtherVertex(v); }
             }
