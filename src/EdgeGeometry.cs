@@ -91,12 +91,12 @@ namespace i2.NuGraph.Layout
         /// </summary>
         public List<Point> GetControlPoints()
         {
-            List<Point> array = new List<Point>(mControlPoints.Count);
+            List<Point> points = new List<Point>(mControlPoints.Count);
             for (int i = 0; i < mControlPoints.Count; ++i)
             {
-                array.Add(mControlPoints[i]);
+                points.Add(mControlPoints[i]);
             }
-            return array;
+            return points;
         }
     }
 }
