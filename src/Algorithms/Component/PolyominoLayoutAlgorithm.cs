@@ -291,8 +291,7 @@ namespace i2.NuGraph.Layout.Algorithms.Component
 		{
 			// For positive whole values this rounds up. Example: (25 + 9) / 10 = 3.4, which
 			// truncates to 3 cells.
-			double x1 = (x + ssize - 1) / ssize;
-			return (int)x1;
+			return (int)((x + ssize - 1) / ssize);
 		}
 
 		private class PointSet
