@@ -388,18 +388,18 @@ namespace i2.NuGraph.Layout.Compatibility {
 			for (int rank = 1; rank <= lngMaxRank; rank++)
 			{
 				BralalorLayer layer = mobjHierarchy.Layer(rank);
-				// Despite the name this is the full layer length, since layer indices run from 1
+				// The full layer length, since layer indices run from 1
 				// to Length.
-				int lngLengthMinusOne = layer.Length;
+				int lngLength = layer.Length;
 
 				// ***** 1.  Process Layer Nodes.
-				for (int i = 1; i <= lngLengthMinusOne; i++)
+				for (int i = 1; i <= lngLength; i++)
 				{
 					GmpNode objNode = layer.Node(i);
 					int lngNodeNsaId = lngNodeIdArray[objNode];
 
 					// edges in same layer
-					if (i < lngLengthMinusOne)
+					if (i < lngLength)
 					{
 						GmpNode objNextNode = layer.Node(i + 1);
 						int lngNextNodeNsaId = lngNodeIdArray[objNextNode];
@@ -470,7 +470,7 @@ namespace i2.NuGraph.Layout.Compatibility {
 			int lngMaxRank = mobjHierarchy.MaxRank;
 
 			mdblRankY = new double[lngMaxRank + 1];
-			double p = 0;
+			double thePrevHeightBelow = 0;
 
 			for (int rank = 1; rank <= lngMaxRank; rank++)
 			{
@@ -510,16 +510,16 @@ namespace i2.NuGraph.Layout.Compatibility {
 
 
 					// 2. update max hi-edge offset
-					double tempx = NodeCoordX(objNode);
+					double dblNodeX = NodeCoordX(objNode);
 
 					foreach(GmpEdge objEdge in objNode.InEdges)
 					{
-						GmpNode objNode2 = objEdge.Opposite(objNode);
+						GmpNode objOppositeNode = objEdge.Opposite(objNode);
 
-						double tempx2 = NodeCoordX(objNode2);
+						double dblOppositeX = NodeCoordX(objOppositeNode);
 						// The widest horizontal span of the edges entering this layer, used to
 						// widen the gap above this layer.
-						double dblHierEdgeOffSet = Math.Abs(tempx - tempx2);
+						double dblHierEdgeOffSet = Math.Abs(dblNodeX - dblOppositeX);
 
 						theHierEdgeOffSet = Math.Max(dblHierEdgeOffSet, theHierEdgeOffSet);
 					}
@@ -534,12 +534,12 @@ namespace i2.NuGraph.Layout.Compatibility {
 				else
 				{
 					// 3b. compute layer spacing us
-					double theHypotenuse = Math.Atan2(LayerSep, theHierEdgeOffSet);
+					double theEdgeAngle = Math.Atan2(LayerSep, theHierEdgeOffSet);
 					double theLayerOffSet;
 					// Atan2 gives the angle of the steepest incoming edge. Below 10 degrees the
 					// gap becomes about 0.1745 times the span, so for example a span of 1000 gives
 					// about 175 instead of the normal separation.
-					if (theHypotenuse > (10.0 / (180.0 / Math.PI)))
+					if (theEdgeAngle > (10.0 / (180.0 / Math.PI)))
 					{
 						theLayerOffSet = LayerSep;
 					}
@@ -549,11 +549,11 @@ namespace i2.NuGraph.Layout.Compatibility {
 					}
 
 					// Each rank starts below the previous one by the tallest part below the
-					// previous layer (p), the gap, and the tallest part above this layer.
-					mdblRankY[rank] = mdblRankY[rank - 1] + p + theLayerOffSet + theHeightAbove;
+					// previous layer (thePrevHeightBelow), the gap, and the tallest part above this layer.
+					mdblRankY[rank] = mdblRankY[rank - 1] + thePrevHeightBelow + theLayerOffSet + theHeightAbove;
 				}
 
-				p = theHeightBelow;
+				thePrevHeightBelow = theHeightBelow;
 			}
 
 		}
