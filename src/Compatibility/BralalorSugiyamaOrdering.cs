@@ -97,12 +97,12 @@ namespace i2.NuGraph.Layout.Compatibility
 		}
 		private void DoCrossingReduction()
 		{
-			int lngArgmin = mobjHierarchy.CrossCount();
-			int lngCmin = lngArgmin;
-			int lngC = lngArgmin;
+			int lngStartCount = mobjHierarchy.CrossCount();
+			int lngCmin = lngStartCount;
+			int lngC = lngStartCount;
 
-			GmpNodeMap<int> objInitializingOrder = null;
-			mobjHierarchy.StoreNodePos(ref objInitializingOrder);
+			GmpNodeMap<int> objBestOrder = null;
+			mobjHierarchy.StoreNodePos(ref objBestOrder);
 
 			//Heuristiken ausführen
 			IBralalorTwoLayerCrossMinModule objTwoLayerCrossMinModule = LoadTwoLayerCrossMinModule();
@@ -117,19 +117,19 @@ namespace i2.NuGraph.Layout.Compatibility
 					// Parity picks the transposition scan direction, i % 4 < 2 the sweep direction
 					// and i % 8 < 4 whether ties swap, so i = 0..7 covers all eight combinations
 					// once.
-					bool blnBottomToTop = (i % 2 == 0);
+					bool blnLeftToRight = (i % 2 == 0);
 
 					//Schritt 2
-					bool blnPass1 = (i % 4 < 2);
-					DoTwoLayerCrossMin(blnPass1, objTwoLayerCrossMinModule);
+					bool blnBottomToTop = (i % 4 < 2);
+					DoTwoLayerCrossMin(blnBottomToTop, objTwoLayerCrossMinModule);
 
 					//Schritt 3
 					if (mblnTransposeHeuristic)
 					{
-						bool blnDone = true;		//backtrack
+						bool blnImproved = true;		//backtrack
 						// Sweeps repeat until none makes a strictly improving swap, capped at
 						// mlngMaxTranspositions; tie swaps never extend this loop.
-						for (int a = 0; blnDone && a < mlngMaxTranspositions; a++) blnDone = DoTransposeHeuristic(blnPass1, blnBottomToTop, (i % 8 < 4));
+						for (int a = 0; blnImproved && a < mlngMaxTranspositions; a++) blnImproved = DoTransposeHeuristic(blnBottomToTop, blnLeftToRight, (i % 8 < 4));
 					}
 
 					lngC = mobjHierarchy.CrossCount();	//this could be a significant performance drain !!
@@ -137,7 +137,7 @@ namespace i2.NuGraph.Layout.Compatibility
 					{
 						// Only a strict improvement is stored, so on ties the earlier order stays
 						// the best.
-						mobjHierarchy.StoreNodePos(ref objInitializingOrder);
+						mobjHierarchy.StoreNodePos(ref objBestOrder);
 						lngCmin = lngC;
 						j = 0;
 					}
@@ -148,7 +148,7 @@ namespace i2.NuGraph.Layout.Compatibility
 				// the current order.
 				if (lngC > lngCmin)
 				{
-					mobjHierarchy.RestoreNodePos(objInitializingOrder);
+					mobjHierarchy.RestoreNodePos(objBestOrder);
 					lngC = lngCmin;
 				}
 			}
@@ -200,7 +200,7 @@ namespace i2.NuGraph.Layout.Compatibility
 				lngRankStep = -1;
 			}
 
-			bool blnDone = false;
+			bool blnImproved = false;
 			for (int k = lngFromRank; (double)lngRankStep * (k - lngToRank) <= 0; k += lngRankStep)
 			{
 				BralalorLayer objLayer = mobjHierarchy.Layer(k);
@@ -224,17 +224,17 @@ namespace i2.NuGraph.Layout.Compatibility
 					GmpNode objNode2 = objLayer.Node(lngIndex2);
 					bool blnLocked2 = mobjHierarchy.GetNodeLock(objNode2);
 					if (blnLocked1 && blnLocked2) continue;
-					int lngArg = mobjHierarchy.CrossDelta3(objLayer, lngIndex1);
-					if (lngArg < 0)
+					int lngDelta = mobjHierarchy.CrossDelta3(objLayer, lngIndex1);
+					if (lngDelta < 0)
 					{
 						objLayer.SwapNodes(lngIndex1, lngIndex2);
-						blnDone = true;
+						blnImproved = true;
 					}
-					else if (lngArg == 0 && blnEqualPass) objLayer.SwapNodes(lngIndex1, lngIndex2);
+					else if (lngDelta == 0 && blnEqualPass) objLayer.SwapNodes(lngIndex1, lngIndex2);
 				}
 			}
 
-			return blnDone;
+			return blnImproved;
 		}
 	
 		#endregion
