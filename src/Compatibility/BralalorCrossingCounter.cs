@@ -13,7 +13,7 @@ namespace i2.NuGraph.Layout.Compatibility
         private BralalorHierarchy mobjHierarchy;
         private int mlngMaxLayerNodes;
         private int mlngMaxLayerEdges;
-        private NorthSouthRecord[] mlngNorthSouthArray;
+        private NorthSouthRecord[] mobjNorthSouthArray;
         private int[] mlngBucketPointer;
         private int mlngMaxTreeSize;
         private int[] mlngTree;
@@ -24,7 +24,7 @@ namespace i2.NuGraph.Layout.Compatibility
             mlngMaxLayerNodes = mobjHierarchy.MaxLayerNodes;
             mlngMaxLayerEdges = mobjHierarchy.MaxLayerEdges;
             // Records are 1-based, so one extra slot is allocated and slot 0 stays unused.
-            mlngNorthSouthArray = new NorthSouthRecord[mlngMaxLayerEdges + 1];
+            mobjNorthSouthArray = new NorthSouthRecord[mlngMaxLayerEdges + 1];
             // Bucket pointers are 1-based and also need a slot past the last north node, hence two
             // extra.
             mlngBucketPointer = new int[mlngMaxLayerNodes + 2];
@@ -55,8 +55,7 @@ namespace i2.NuGraph.Layout.Compatibility
 
         public int CrossCount3(BralalorLayer Layer)
         {
-            int lngCount = CrossCount2(Layer, BralalorHierarchyDirection.Upward) + CrossCount2(Layer, BralalorHierarchyDirection.Downward);
-            return lngCount;
+            return CrossCount2(Layer, BralalorHierarchyDirection.Upward) + CrossCount2(Layer, BralalorHierarchyDirection.Downward);
         }
 
         /// <summary>
@@ -67,25 +66,25 @@ namespace i2.NuGraph.Layout.Compatibility
         {
             BralalorLayer objLayer = Layer;
             int lngLayerCount = objLayer.Length;
-            BralalorHierarchyDirection lngLayerDir = mobjHierarchy.OppositeDirection(AdjDir);
+            BralalorHierarchyDirection enmLayerDir = mobjHierarchy.OppositeDirection(AdjDir);
             BralalorLayer objAdjLayer = objLayer.AdjLayer(AdjDir);
             if (objAdjLayer == null)
             {
                 return 0;
             }
             int lngAdjCount = objAdjLayer.Length;
-            BralalorHierarchyDirection lngAdjLayerDir = AdjDir;
+            BralalorHierarchyDirection enmAdjLayerDir = AdjDir;
 
             int lngCount = 0;
             // The longer layer is passed as north so the tree is built over the shorter south
             // layer, which keeps it small.
             if (lngLayerCount > lngAdjCount)
             {
-                lngCount = BiLayerCrossCount(objLayer, lngLayerCount, lngLayerDir, objAdjLayer, lngAdjCount, lngAdjLayerDir);
+                lngCount = BiLayerCrossCount(objLayer, lngLayerCount, enmLayerDir, objAdjLayer, lngAdjCount, enmAdjLayerDir);
             }
             else
             {
-                lngCount = BiLayerCrossCount(objAdjLayer, lngAdjCount, lngAdjLayerDir, objLayer, lngLayerCount, lngLayerDir);
+                lngCount = BiLayerCrossCount(objAdjLayer, lngAdjCount, enmAdjLayerDir, objLayer, lngLayerCount, enmLayerDir);
             }
             return lngCount;
         }
@@ -94,7 +93,7 @@ namespace i2.NuGraph.Layout.Compatibility
         /// Counts crossings between two layers with an accumulator tree. Edges are bucket-sorted by
         /// north position and then by south position, so no comparison sort is needed.
         /// </summary>
-        private int BiLayerCrossCount(BralalorLayer objNorthLayer, int lngNorthCount, BralalorHierarchyDirection lngNorthDir, BralalorLayer objSouthLayer, int lngSouthCount, BralalorHierarchyDirection lngSouthDir)
+        private int BiLayerCrossCount(BralalorLayer objNorthLayer, int lngNorthCount, BralalorHierarchyDirection enmNorthDir, BralalorLayer objSouthLayer, int lngSouthCount, BralalorHierarchyDirection enmSouthDir)
         {
             int lngEdgeCount = 0;
             // Each north node's bucket starts where the previous one ends. A node of degree 0 gets
@@ -103,7 +102,7 @@ namespace i2.NuGraph.Layout.Compatibility
             for (int lngNorthPos = 1; lngNorthPos <= lngNorthCount; lngNorthPos++)
             {
                 GmpNode objNorthNode = objNorthLayer.Node(lngNorthPos);
-                ICursor<GmpEdge> objEdges = objNorthLayer.AdjEdges(objNorthNode, lngSouthDir);
+                ICursor<GmpEdge> objEdges = objNorthLayer.AdjEdges(objNorthNode, enmSouthDir);
                 int lngDegree = objEdges.Count;
                 mlngBucketPointer[lngNorthPos + 1] = mlngBucketPointer[lngNorthPos] + lngDegree;
                 lngEdgeCount += lngDegree;
@@ -114,7 +113,7 @@ namespace i2.NuGraph.Layout.Compatibility
             for (int lngSouthPos = 1; lngSouthPos <= lngSouthCount; lngSouthPos++)
             {
                 GmpNode objSouthNode = objSouthLayer.Node(lngSouthPos);
-                ICursor<GmpEdge> objEdges = objSouthLayer.AdjEdges(objSouthNode, lngNorthDir);
+                ICursor<GmpEdge> objEdges = objSouthLayer.AdjEdges(objSouthNode, enmNorthDir);
                 foreach (GmpEdge objEdge in objEdges)
                 {
                     GmpNode objNorthNode = objEdge.Opposite(objSouthNode);
@@ -122,7 +121,7 @@ namespace i2.NuGraph.Layout.Compatibility
                     // The pointer moves forward as edges are placed, so after this loop each entry
                     // points to the end of its bucket.
                     int lngIndex = mlngBucketPointer[lngNorthPos];
-                    mlngNorthSouthArray[lngIndex].SouthPos = lngSouthPos;
+                    mobjNorthSouthArray[lngIndex].SouthPos = lngSouthPos;
                     mlngBucketPointer[lngNorthPos] = lngIndex + 1;
                 }
             }
@@ -137,8 +136,7 @@ namespace i2.NuGraph.Layout.Compatibility
         /// </summary>
         public int CrossDelta3(BralalorLayer Layer, int Pos)
         {
-            int lngDelta = CrossDelta2(Layer, Pos, BralalorHierarchyDirection.Upward) + CrossDelta2(Layer, Pos, BralalorHierarchyDirection.Downward);
-            return lngDelta;
+            return CrossDelta2(Layer, Pos, BralalorHierarchyDirection.Upward) + CrossDelta2(Layer, Pos, BralalorHierarchyDirection.Downward);
         }
 
         /// <summary>
@@ -172,8 +170,8 @@ namespace i2.NuGraph.Layout.Compatibility
             {
                 lngEdgeCount++;
                 GmpNode objAdjNode = objEdge.Opposite(objLeftNode);
-                mlngNorthSouthArray[lngEdgeCount].NorthPos = objAdjLayer.NodePos(objAdjNode);
-                mlngNorthSouthArray[lngEdgeCount].SouthPos = 1;
+                mobjNorthSouthArray[lngEdgeCount].NorthPos = objAdjLayer.NodePos(objAdjNode);
+                mobjNorthSouthArray[lngEdgeCount].SouthPos = 1;
             }
 
             objEdges = objLayer.AdjEdges(objRightNode, AdjDir);
@@ -186,24 +184,24 @@ namespace i2.NuGraph.Layout.Compatibility
             {
                 lngEdgeCount++;
                 GmpNode objAdjNode = objEdge.Opposite(objRightNode);
-                mlngNorthSouthArray[lngEdgeCount].NorthPos = objAdjLayer.NodePos(objAdjNode);
-                mlngNorthSouthArray[lngEdgeCount].SouthPos = 2;
+                mobjNorthSouthArray[lngEdgeCount].NorthPos = objAdjLayer.NodePos(objAdjNode);
+                mobjNorthSouthArray[lngEdgeCount].SouthPos = 2;
             }
 
             // The tree count needs records ordered by north and then south position, which the
             // CompareTo below supplies.
-            Array.Sort<NorthSouthRecord>(mlngNorthSouthArray, 1, lngEdgeCount);
+            Array.Sort<NorthSouthRecord>(mobjNorthSouthArray, 1, lngEdgeCount);
             int lngOldCount = DoAccumulatorTreeCount(2, lngEdgeCount);
 
             for (int lngIndex = 1; lngIndex <= lngEdgeCount; lngIndex++)
             {
                 // Maps 1 to 2 and 2 to 1, which simulates the swap.
-                mlngNorthSouthArray[lngIndex].SouthPos = 1 + mlngNorthSouthArray[lngIndex].SouthPos % 2;
+                mobjNorthSouthArray[lngIndex].SouthPos = 1 + mobjNorthSouthArray[lngIndex].SouthPos % 2;
             }
 
             // The swap changes the south order, so the records must be sorted again before the
             // second count.
-            Array.Sort<NorthSouthRecord>(mlngNorthSouthArray, 1, lngEdgeCount);
+            Array.Sort<NorthSouthRecord>(mobjNorthSouthArray, 1, lngEdgeCount);
             int lngNewCount = DoAccumulatorTreeCount(2, lngEdgeCount);
 
             int lngDelta = lngNewCount - lngOldCount;
@@ -235,7 +233,7 @@ namespace i2.NuGraph.Layout.Compatibility
             int lngCrossCount = 0;
             for (int lngEdge = 1; lngEdge <= lngEdgeCount; lngEdge++)
             {
-                int lngIndex = mlngNorthSouthArray[lngEdge].SouthPos + lngFirstIndex - 1;
+                int lngIndex = mobjNorthSouthArray[lngEdge].SouthPos + lngFirstIndex - 1;
                 mlngTree[lngIndex] = mlngTree[lngIndex] + 1;
                 while (lngIndex > 0)
                 {
