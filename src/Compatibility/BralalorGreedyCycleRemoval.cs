@@ -247,15 +247,15 @@ namespace i2.NuGraph.Layout.Compatibility
 					
 					GmpNode lobjResult = lobjBucket.First;
 					GmpNode lobjNode = lobjResult;
-					int lngDegreeDiff = mobjInEdges[lobjResult].Count;
+					int lngMinInDegree = mobjInEdges[lobjResult].Count;
 
 					do 
 					{
-						int lngDegree = mobjInEdges[lobjNode].Count;
-						if (lngDegree < lngDegreeDiff)
+						int lngInDegree = mobjInEdges[lobjNode].Count;
+						if (lngInDegree < lngMinInDegree)
 						{
 							lobjResult = lobjNode;
-							lngDegreeDiff = lngDegree;
+							lngMinInDegree = lngInDegree;
 						}
 						lobjNode = lobjBucket.Succ(lobjNode);
 					}
@@ -279,23 +279,23 @@ namespace i2.NuGraph.Layout.Compatibility
 			GmpEdgeList objInEdgeList = mobjInEdges[objNode];
             foreach (GmpEdge objEdge in objInEdgeList)
             {
-				GmpNode objChild = objEdge.Source;
+				GmpNode objSource = objEdge.Source;
 				// A self-loop joins the node to itself, which has just left its bucket.
-				if (objChild == objNode) continue;
-				RemoveNodeFromBucket(objChild);
-				mobjOutEdges[objChild].Remove(objEdge);
-				InsertNodeInBucket(objChild);
+				if (objSource == objNode) continue;
+				RemoveNodeFromBucket(objSource);
+				mobjOutEdges[objSource].Remove(objEdge);
+				InsertNodeInBucket(objSource);
 			}
 
 			{
                 GmpEdgeList objOutEdgeList = mobjOutEdges[objNode];
                 foreach (GmpEdge objEdge in objOutEdgeList)
                 {
-					GmpNode objParent = objEdge.Target;
-					if (objParent == objNode) continue;
-					RemoveNodeFromBucket(objParent);
-					mobjInEdges[objParent].Remove(objEdge);
-					InsertNodeInBucket(objParent);
+					GmpNode objTarget = objEdge.Target;
+					if (objTarget == objNode) continue;
+					RemoveNodeFromBucket(objTarget);
+					mobjInEdges[objTarget].Remove(objEdge);
+					InsertNodeInBucket(objTarget);
 				}
 			}
 		}
