@@ -94,21 +94,21 @@ namespace i2.NuGraph.Layout.Compatibility
       // exclude edges
       if (ExcludeEdges != null)
       {
-        foreach (GmpEdge corg in ExcludeEdges)
+        foreach (GmpEdge edgExcluded in ExcludeEdges)
         {
-          GmpEdgeList chain = mobjEdgeInG_To_ChainInH[corg];
+          GmpEdgeList chain = mobjEdgeInG_To_ChainInH[edgExcluded];
 
           // Only the first chain element is deleted, which covers the one-edge chains built just
           // above.
-          GmpEdge cc = chain.First;
+          GmpEdge edgCopy = chain.First;
           chain.Clear();
 
           // The maps are cleared before DeleteEdge so they no longer point at an edge that has
           // left H.
-          mobjEdgeInH_To_ChainInH[cc] = null;
-          mobjEdgeInH_To_EdgeInG[cc] = null;
+          mobjEdgeInH_To_ChainInH[edgCopy] = null;
+          mobjEdgeInH_To_EdgeInG[edgCopy] = null;
 
-          mobjGraphH.DeleteEdge(cc);
+          mobjGraphH.DeleteEdge(edgCopy);
         }
       }
     }
@@ -250,7 +250,7 @@ namespace i2.NuGraph.Layout.Compatibility
       // check array size
       CheckArraySizeH(1, 1);
 
-      GmpEdge edgToSplit = (GmpEdge)Edge;
+      GmpEdge edgToSplit = Edge;
 
 
       // insert new dummy vertex
