@@ -186,13 +186,13 @@ namespace i2.NuGraph.Layout.Compatibility
 		/// <returns></returns>
 		private bool DoSmallLayout ()
 		{
-			bool blnTest = false;
+			bool blnIsSmall = false;
 
 			// With zero nodes this still returns true, and the only change is that the edge paths
 			// are cleared.
 			if (mobjTheGraph.NodeCount <= 2) 
 			{
-				blnTest = true;
+				blnIsSmall = true;
 				mobjTheLayout.ClearAllEdgePaths ();
 
 				if(mobjTheGraph.NodeCount == 1)
@@ -237,7 +237,7 @@ namespace i2.NuGraph.Layout.Compatibility
 				} 
 			}
 
-			return blnTest;
+			return blnIsSmall;
 		}
 
 		private BralalorHierarchy DoLayerAssignment ()
