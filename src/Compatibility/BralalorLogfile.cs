@@ -18,9 +18,9 @@ namespace i2.NuGraph.Layout.Compatibility
 				                  GmpLogfile.DumpGraph   (g);
 
 				                  GmpLogfile.WriteLine   ("Node Locks/Ranks");
-        						foreach (GmpNode _  in     g.AllNodes) {
-									  GmpLogfile.WriteLine   (_.ID + " " + hierarchy.GetNodeLock (_) + " " +
-                                                              hierarchy.NodeRank (_));
+        						foreach (GmpNode node  in     g.AllNodes) {
+									  GmpLogfile.WriteLine   (node.ID + " " + hierarchy.GetNodeLock (node) + " " +
+                                                              hierarchy.NodeRank (node));
 							  }
 
     							GmpLogfile.WriteLine ("Layers");
