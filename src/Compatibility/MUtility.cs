@@ -28,11 +28,10 @@ namespace i2.NuGraph.Layout.Compatibility
     /// </summary>
     public static GmpEdge MaxFaceOnNode(GmpNode Node) 
     {
-      GmpNode nodV = Node;
       GmpEdge edgR = null;
       int lngMax = 0;
       int lngFaceLen;
-      foreach (GmpEdge edgM in nodV.AdjEdges)
+      foreach (GmpEdge edgM in Node.AdjEdges)
       {
         lngFaceLen = FaceCycleLength(edgM);
         if (lngFaceLen > lngMax)
