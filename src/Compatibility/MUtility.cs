@@ -68,8 +68,7 @@ namespace i2.NuGraph.Layout.Compatibility
     /// </summary>
     public static GmpEdge MaxFaceOnGraph(GmpGraph Graph) 
     {
-      GmpGraph grpV = Graph;
-      GmpEdgeMap<bool> edgVisitedR = new GmpEdgeMap<bool>(grpV.AllEdges, false);
+      GmpEdgeMap<bool> edgVisitedR = new GmpEdgeMap<bool>(Graph.AllEdges, false);
       GmpEdge edgR = null;
       int lngMaxLen = 0;
 
@@ -78,7 +77,7 @@ namespace i2.NuGraph.Layout.Compatibility
       int lngFaceLen;
       GmpEdge edgCur;
 
-      foreach (GmpEdge edgRep in grpV.AllEdges)
+      foreach (GmpEdge edgRep in Graph.AllEdges)
       {
         if (!edgVisitedR[edgRep])
         {
